@@ -1,0 +1,18 @@
+namespace NotificationViewer.Services
+{
+    public enum BrailleActionType
+    {
+        /// <summary>
+        /// Not the default; BrailleActionData starts as FlashMessage.
+        /// </summary>
+        ShowNothing,
+        FlashMessage,
+        ShortenFlashMessage
+    }
+
+    public class BrailleActionData
+    {
+        public BrailleActionType ActionType { get; set; } = BrailleActionType.FlashMessage;
+        public string ActionParameter { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,12 @@
+namespace NotificationViewer.Services
+{
+	/// <summary>
+	/// Braille output for a notification that matches a rule.
+	/// </summary>
+	public enum BrailleActionType
+	{
+		ShowNothing,
+		FlashMessage,
+		ShortenFlashMessage,
+	}
+}
