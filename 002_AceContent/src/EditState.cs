@@ -7,7 +7,7 @@ namespace AceContent
 
 using global::System;
 using global::System.Collections.Generic;
-using global::FlatBuffers;
+using global::Google.FlatBuffers;
 
 [System.Flags]
 public enum EditState : int

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using AceContent;
 using AceContent.FlatBuffer;
-using FlatBuffers;
+using Google.FlatBuffers;
 
 
 

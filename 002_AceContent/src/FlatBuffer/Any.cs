@@ -7,7 +7,7 @@ namespace AceContent.FlatBuffer
 
 using global::System;
 using global::System.Collections.Generic;
-using global::FlatBuffers;
+using global::Google.FlatBuffers;
 
 /// Class wrapper around all other container classes
 public enum Any : byte

@@ -7,13 +7,13 @@ namespace AceContent.FlatBuffer
 
 using global::System;
 using global::System.Collections.Generic;
-using global::FlatBuffers;
+using global::Google.FlatBuffers;
 
 public struct TextProperties : IFlatbufferObject
 {
   private Table __p;
   public ByteBuffer ByteBuffer { get { return __p.bb; } }
-  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_2_0_0(); }
+  public static void ValidateVersion() { FlatBufferConstants.FLATBUFFERS_25_2_10(); }
   public static TextProperties GetRootAsTextProperties(ByteBuffer _bb) { return GetRootAsTextProperties(_bb, new TextProperties()); }
   public static TextProperties GetRootAsTextProperties(ByteBuffer _bb, TextProperties obj) { return (obj.__assign(_bb.GetInt(_bb.Position) + _bb.Position, _bb)); }
   public void __init(int _i, ByteBuffer _bb) { __p = new Table(_i, _bb); }
