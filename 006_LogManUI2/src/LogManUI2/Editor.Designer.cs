@@ -321,6 +321,7 @@ namespace LogManUI2
             this.treeConfig.Size = new System.Drawing.Size(293, 381);
             this.treeConfig.TabIndex = 0;
             this.treeConfig.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.treeConfig_AfterSelect);
+            this.treeConfig.NodeMouseClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.treeConfig_NodeMouseClick);
             this.treeConfig.NodeMouseDoubleClick += new System.Windows.Forms.TreeNodeMouseClickEventHandler(this.treeConfig_NodeMouseDoubleClick);
             this.treeConfig.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.treeConfig_KeyPress);
             // 
@@ -396,6 +397,7 @@ namespace LogManUI2
             this.inheritToolStripMenuItem.Name = "inheritToolStripMenuItem";
             this.inheritToolStripMenuItem.Size = new System.Drawing.Size(216, 26);
             this.inheritToolStripMenuItem.Text = "&Inherit";
+            this.inheritToolStripMenuItem.Click += new System.EventHandler(this.inheritToolStripMenuItem_Click);
             // 
             // Editor
             // 

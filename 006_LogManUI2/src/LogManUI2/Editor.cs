@@ -431,9 +431,12 @@ namespace LogManUI2
                     }
                 }
             }
-            else if (col == "colLevel" && target is LogConfiguration.ItemComponent)
+            else if (col == "colLevel" && (target is LogConfiguration.ItemComponent || target is LogConfiguration.ItemSubComponent))
             {
-                var component = target as LogConfiguration.ItemComponent;
+                // The row of a component with a single area is tagged with that area.
+                var component = target as LogConfiguration.ItemComponent ?? (target as LogConfiguration.ItemSubComponent).Parent;
+                // The level shows on the component's node.
+                target = component;
 
                 // The level combo must yield a boxed uint. Any other type casts to null, and the
                 // level is cleared, the same as choosing 0.
@@ -724,17 +727,56 @@ namespace LogManUI2
 
         private void onToolStripMenuItem_Click(object sender, EventArgs e)
         {
-
+            SetDescendants(true);
         }
 
         private void offToolStripMenuItem_Click(object sender, EventArgs e)
         {
-
+            SetDescendants(false);
         }
 
         private void inheritToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            SetDescendants(null);
+        }
 
+        /// <summary>
+        /// Sets every component and area below the selected node, leaving the node itself as it is.
+        /// </summary>
+        private void SetDescendants(bool? selected)
+        {
+            var node = treeConfig.SelectedNode;
+            if (node == null)
+                return;
+
+            IEnumerable<LogConfiguration.ItemComponent> components = Enumerable.Empty<LogConfiguration.ItemComponent>();
+            if (node.Tag is LogConfiguration.ItemProduct product)
+            {
+                product.Components.ForEach(c => c.Selected = selected);
+                components = product.Components;
+            }
+            else if (node.Tag is LogConfiguration.ItemComponent component)
+                components = new[] { component };
+            foreach (var subcomponent in components.SelectMany(c => c.SubComponents))
+                subcomponent.Selected = selected;
+
+            foreach (var branch in GetNodeBranch(node))
+                branch.Text = GetDescription(branch.Tag);
+            UpdateGridView(node);
+        }
+
+        /// <summary>
+        /// A right click selects the node and opens the menu for its kind.
+        /// </summary>
+        private void treeConfig_NodeMouseClick(object sender, TreeNodeMouseClickEventArgs e)
+        {
+            if (e.Button != MouseButtons.Right)
+                return;
+
+            treeConfig.SelectedNode = e.Node;
+            var menu = e.Node.Tag is LogConfiguration.ItemProduct ? contextMenuProduct :
+                (e.Node.Tag is LogConfiguration.ItemComponent ? contextMenuComponent : contextMenuArea);
+            menu.Show(treeConfig, e.Location);
         }
 
         #endregion
