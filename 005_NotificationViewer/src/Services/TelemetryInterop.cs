@@ -62,7 +62,7 @@ internal class TelemetryInterop : ITelemetry, IDisposable
     }
 
     /// <inheritdoc/>
-    public void Submit(TelemetryDataPointName dataPointName, IEnumerable<(string attributeName, string attributeValue)>? attributeNameValuePairs)
+    public void Submit(TelemetryDataPointName dataPointName, IEnumerable<(string, string)>? attributeNameValuePairs)
     {
         Submit(dataPointName, attributeNameValuePairs?.Select(p => p.ToTuple()));
     }
