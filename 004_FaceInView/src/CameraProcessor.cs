@@ -106,8 +106,6 @@ internal class CameraProcessor
                 _cameraName = _capture.GetCameraName();
                 _jawsCommunicator?.SendFaceDataToJaws(faces, facePoint, brightness);
 
-                _backgroundDescription?.RequestBackgroundDescription(videoFrame.GetMemoryStream());
-
                 if (!videoFrame.IsEmpty())
                 {
                     _backgroundDescription?.RequestBackgroundDescription(videoFrame.GetMemoryStream());

@@ -222,7 +222,7 @@ public partial class MainWindow
         TextBlockBrightness.Text = String.Format(brightnessFormat, brightness);
 
         var processingTimeFormat = LocalizerDotNetAPI.Localizer.Localize("FaceInView.UI", "Frame processing time:\n{0}ms");
-        TextBlockFrameProcessingTime.Text = String.Format(processingTimeFormat, processingTime.Milliseconds);
+        TextBlockFrameProcessingTime.Text = String.Format(processingTimeFormat, (int)processingTime.TotalMilliseconds);
 
         var cameraFormat = LocalizerDotNetAPI.Localizer.Localize("FaceInView.UI", "Camera device:\n{0}");
         TextBlockCameraName.Text = String.Format(cameraFormat, cameraName);

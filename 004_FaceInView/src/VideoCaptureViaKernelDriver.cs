@@ -107,6 +107,7 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
             return null;
 
         var bitmapOriginal = Image.FromHbitmap(hBitmap);
+        VideoCaptureDriverInterop.DeleteObject(hBitmap);
         var bitmap = ResizeImage(bitmapOriginal);
         // BGRA2BGR requires four-channel input, so this step expects a 32-bit bitmap.
         var mat = RemoveAlpha(bitmap);
