@@ -1,0 +1,8 @@
+namespace ImageRecognition
+{
+   public enum Logger
+   {
+      Controller,
+      Initialization
+   }
+}
