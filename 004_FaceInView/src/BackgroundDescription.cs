@@ -5,8 +5,8 @@ using FSLogging;
 namespace FaceInView;
 
 /// <summary>
-/// Each time JAWS asks for a file, the next frame is saved as a temporary picture and its path is
-/// sent to JAWS. The picture is not rewritten until JAWS asks again.
+/// Each time the screen reader asks for a file, the next frame is saved as a temporary picture and its path is
+/// sent to it. The picture is not rewritten until it asks again.
 /// </summary>
 class BackgroundDescription(JawsCommunicator jawsCommunicator) : Interfaces.IBackgroundAnalyzer
 {

@@ -2,7 +2,7 @@
 namespace FaceInView;
 
 /// <summary>
-/// Thrown when the messages shared with JAWS cannot be registered.
+/// Thrown when the messages shared with the screen reader cannot be registered.
 /// </summary>
 class JawsApiException(string message) : Exception(message);
 

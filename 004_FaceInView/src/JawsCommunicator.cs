@@ -5,7 +5,7 @@ using FSLogging;
 namespace FaceInView;
 
 /// <summary>
-/// Exchanges registered window messages with the running JAWS process (window class "JFW"). Each
+/// Exchanges registered window messages with the running screen reader (window class "JFW"). Each
 /// message name is "JW_FACEINVIEW_" and the upper-case name of an Action or a Notification; the
 /// same name yields the same message ID in every process.
 /// </summary>
@@ -64,7 +64,7 @@ class JawsCommunicator
     }
 
     /// <summary>
-    /// Returns null, leaving handled alone, for messages that are not from JAWS.
+    /// Returns null, leaving handled alone, for messages that are not from the screen reader.
     /// </summary>
     public Action? ProcessWindowMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
@@ -90,7 +90,7 @@ class JawsCommunicator
     }
 
     /// <summary>
-    /// The path is copied into JAWS by WM_COPYDATA, waiting at most one second.
+    /// The path is copied to the screen reader by WM_COPYDATA, waiting at most one second.
     /// </summary>
     public void SendFilePathToJaws(string path)
     {
@@ -115,11 +115,11 @@ class JawsCommunicator
         if (jawsWindow == IntPtr.Zero) return;
 
         if (!NativeMethods.PostMessage(jawsWindow, _notifications[notification], wParam, lParam))
-            Logger.General.FSLogWarning($"Could not post {notification} to JAWS");
+            Logger.General.FSLogWarning($"Could not post {notification} to the screen reader");
     }
 
     /// <summary>
-    /// Zero when JAWS is not running; nothing is then sent.
+    /// Zero when the screen reader is not running; nothing is then sent.
     /// </summary>
     private static IntPtr FindJawsWindow() => NativeMethods.FindWindow(JawsWindowClass, null);
 }

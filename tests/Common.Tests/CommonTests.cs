@@ -19,7 +19,7 @@ namespace Common.Tests
         {
             string directory = Path.Combine(Path.GetTempPath(), "LocalizerTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(directory, "locale", "deu"));
-            File.WriteAllText(Path.Combine(directory, "locale", "deu", "JAWS.po"),
+            File.WriteAllText(Path.Combine(directory, "locale", "deu", "Product.po"),
                 "msgid \"\"\nmsgstr \"Content-Type: text/plain; charset=UTF-8\\n\"\n\n" +
                 "msgctxt \"Window.Title\"\nmsgid \"Close\"\nmsgstr \"Schlie\u00dfen\"\n\n" +
                 "msgctxt \"Menu\"\nmsgid \"Close\"\nmsgstr \"\"\n\"Beenden\"\n\n" +
@@ -27,8 +27,8 @@ namespace Common.Tests
             try
             {
                 Localizer.SetLocalizerDLLDirectory(directory);
-                Localizer.FindProductLocaleDirectory(out string localeDirectory, out string domain, "DEU", new[] { "Other", "JAWS" });
-                Assert.Equal(("JAWS", Path.Combine(directory, "locale")), (domain, localeDirectory));
+                Localizer.FindProductLocaleDirectory(out string localeDirectory, out string domain, "DEU", new[] { "Other", "Product" });
+                Assert.Equal(("Product", Path.Combine(directory, "locale")), (domain, localeDirectory));
                 Localizer.SetDefaultMessageDomain(domain, localeDirectory);
                 Localizer.SetLocaleFromThreeLetterAbbrev("DEU");
 
@@ -38,7 +38,7 @@ namespace Common.Tests
                 Assert.Equal("Close", Localizer.Localize("Close"));
                 Assert.Equal("Open", Localizer.Localize("Window.Title", "Open"));
 
-                Localizer.FindProductLocaleDirectory(out localeDirectory, out domain, "fra", new[] { "JAWS" });
+                Localizer.FindProductLocaleDirectory(out localeDirectory, out domain, "fra", new[] { "Product" });
                 Assert.Equal(("", ""), (domain, localeDirectory));
                 Localizer.SetLocaleFromThreeLetterAbbrev("fra");
                 Assert.Equal("Close", Localizer.Localize("Window.Title", "Close"));

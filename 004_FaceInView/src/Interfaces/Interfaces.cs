@@ -20,7 +20,7 @@ interface IFaceAnalyzer
 interface IBackgroundAnalyzer
 {
     /// <summary>
-    /// Set while JAWS asks for a picture to describe.
+    /// Set while the screen reader asks for a picture to describe.
     /// </summary>
     bool FileIsProcessing { get; set; }
     void RequestBackgroundDescription(MemoryStream frame);
