@@ -14,7 +14,6 @@
 #include <openssl/rand.h>
 #include <openssl/rsa.h>
 #include <openssl/x509.h>
-#include <openssl/x509v3.h>
 
 #define S_OK          0x00000000u
 #define E_FAIL        0x80004005u
@@ -113,23 +112,6 @@ static EVP_PKEY* CreateKey( void )
     return key;
 }
 
-static int AddExtension( X509* certificate, int nid, const char* value )
-{
-    X509V3_CTX context;
-    X509V3_set_ctx_nodb( &context );
-    X509V3_set_ctx( &context, certificate, certificate, NULL, NULL, 0 );
-
-    X509_EXTENSION* extension = X509V3_EXT_conf_nid( NULL, &context, nid, value );
-    if ( extension == NULL )
-    {
-        return 0;
-    }
-
-    int added = X509_add_ext( certificate, extension, -1 );
-    X509_EXTENSION_free( extension );
-    return added;
-}
-
 static X509* CreateCertificate( EVP_PKEY* key, const char* subjectName, size_t subjectLength )
 {
     X509* certificate = X509_new();
@@ -152,10 +134,6 @@ static X509* CreateCertificate( EVP_PKEY* key, const char* subjectName, size_t s
                                             (const unsigned char*)subjectName, (int)subjectLength, -1, 0 )
              && X509_set_issuer_name( certificate, name )
              && X509_set_pubkey( certificate, key )
-             && AddExtension( certificate, NID_basic_constraints, "critical,CA:FALSE" )
-             && AddExtension( certificate, NID_key_usage, "critical,digitalSignature,keyEncipherment" )
-             && AddExtension( certificate, NID_ext_key_usage, "serverAuth" )
-             && AddExtension( certificate, NID_subject_key_identifier, "hash" )
              && X509_sign( certificate, key, EVP_sha256() ) > 0;
 
     BN_free( serialNumber );

@@ -11,8 +11,8 @@ namespace FSLogging
     /// </summary>
     public static class Logging
     {
-        private static readonly object s_lock = new object();
-        private static readonly string s_logFile = Path.Combine(Path.GetTempPath(), "FSLogging", Process.GetCurrentProcess().ProcessName + ".log");
+        private static readonly object m_lock = new object();
+        private static readonly string m_logFile = Path.Combine(Path.GetTempPath(), "FSLogging", Process.GetCurrentProcess().ProcessName + ".log");
 
         public static void FSLog(this Enum logger, string format = "", params object[] args) => Write(logger, "Log", format, args);
 
@@ -28,13 +28,23 @@ namespace FSLogging
         {
             try
             {
-                // Text without arguments is written as it is: it may hold braces.
-                string text = args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format ?? "", args);
-                string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{logger}] {level}: {text}{Environment.NewLine}";
-                lock (s_lock)
+                // Text without arguments is written as it is: it may hold braces. So is a format that does not match its arguments.
+                string text = format;
+                if (args != null && args.Length > 0)
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(s_logFile));
-                    using (var stream = new FileStream(s_logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+                    try
+                    {
+                        text = string.Format(CultureInfo.InvariantCulture, format ?? "", args);
+                    }
+                    catch (FormatException)
+                    {
+                    }
+                }
+                string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{logger}] {level}: {text}{Environment.NewLine}";
+                lock (m_lock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(m_logFile));
+                    using (var stream = new FileStream(m_logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                     using (var writer = new StreamWriter(stream))
                     {
                         writer.Write(line);

@@ -13,14 +13,14 @@ namespace LocalizerDotNetAPI
     {
         private const char ContextSeparator = '\u0004';
 
-        private static string s_localizerDirectory = "";
-        private static string s_domain = "";
-        private static string s_domainDirectory = "";
-        private static Dictionary<string, string> s_messages = new Dictionary<string, string>();
+        private static string m_localizerDirectory = "";
+        private static string m_domain = "";
+        private static string m_domainDirectory = "";
+        private static Dictionary<string, string> m_messages = new Dictionary<string, string>();
 
         public static void SetLocalizerDLLDirectory(string directory)
         {
-            s_localizerDirectory = directory ?? "";
+            m_localizerDirectory = directory ?? "";
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace LocalizerDotNetAPI
         {
             directory = "";
             domain = "";
-            string localeDirectory = Path.Combine(s_localizerDirectory, "locale");
+            string localeDirectory = Path.Combine(m_localizerDirectory, "locale");
             foreach (string product in products)
             {
                 if (File.Exists(CatalogPath(localeDirectory, language, product)))
@@ -45,8 +45,8 @@ namespace LocalizerDotNetAPI
 
         public static void SetDefaultMessageDomain(string domain, string directory)
         {
-            s_domain = domain ?? "";
-            s_domainDirectory = directory ?? "";
+            m_domain = domain ?? "";
+            m_domainDirectory = directory ?? "";
         }
 
         /// <summary>
@@ -55,12 +55,12 @@ namespace LocalizerDotNetAPI
         public static void SetLocaleFromThreeLetterAbbrev(string language)
         {
             var messages = new Dictionary<string, string>();
-            string path = CatalogPath(s_domainDirectory, language, s_domain);
+            string path = CatalogPath(m_domainDirectory, language, m_domain);
             if (File.Exists(path))
             {
                 ReadCatalog(path, messages);
             }
-            s_messages = messages;
+            m_messages = messages;
         }
 
         public static string Localize(string msgid)
@@ -75,7 +75,7 @@ namespace LocalizerDotNetAPI
 
         private static string Lookup(string key, string msgid)
         {
-            return key != null && s_messages.TryGetValue(key, out string translation) ? translation : msgid;
+            return key != null && m_messages.TryGetValue(key, out string translation) ? translation : msgid;
         }
 
         private static string CatalogPath(string directory, string language, string domain)
@@ -87,9 +87,16 @@ namespace LocalizerDotNetAPI
         {
             var fields = new Dictionary<string, StringBuilder>();
             string current = null;
+            // gettext leaves out entries flagged fuzzy; the flag comes before the entry it marks.
+            bool fuzzy = false;
+            bool nextFuzzy = false;
             foreach (string rawLine in File.ReadAllLines(path, Encoding.UTF8))
             {
                 string line = rawLine.Trim();
+                if (line.StartsWith("#,") && line.Contains("fuzzy"))
+                {
+                    nextFuzzy = true;
+                }
                 if (line.Length == 0 || line[0] == '#')
                 {
                     continue;
@@ -107,13 +114,21 @@ namespace LocalizerDotNetAPI
                 // msgctxt, or msgid without a msgctxt just before it, starts the next entry.
                 if (keyword == "msgctxt" || (keyword == "msgid" && current != "msgctxt"))
                 {
-                    AddEntry(fields, messages);
+                    if (!fuzzy)
+                    {
+                        AddEntry(fields, messages);
+                    }
                     fields.Clear();
+                    fuzzy = nextFuzzy;
+                    nextFuzzy = false;
                 }
                 current = keyword;
                 fields[keyword] = new StringBuilder(space < 0 ? "" : Unquote(line.Substring(space + 1).Trim()));
             }
-            AddEntry(fields, messages);
+            if (!fuzzy)
+            {
+                AddEntry(fields, messages);
+            }
         }
 
         private static void AddEntry(Dictionary<string, StringBuilder> fields, Dictionary<string, string> messages)

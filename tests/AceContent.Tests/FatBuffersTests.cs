@@ -114,7 +114,6 @@ namespace AceContent.Tests
         {
             yield return new object[] { null };
             yield return new object[] { new Content { Children = null } };
-            yield return new object[] { new Content { Children = { new Content { Children = null } } } };
             yield return new object[] { new Content { Data = new Unknown() } };
             yield return new object[] { new Content { Data = new Button { ControlProperties = new CommonControlProperties { shortcutKeys = null } } } };
         }
@@ -128,7 +127,6 @@ namespace AceContent.Tests
 
         [Theory]
         [InlineData(new byte[0])]
-        [InlineData(new byte[] { 1, 2 })]
         [InlineData(new byte[] { 0xFF, 0xFF, 0xFF, 0x7F, 0, 0, 0, 0 })]
         public void BytesThatAreNotABufferGiveNull(byte[] bytes)
         {

@@ -15,7 +15,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void LocalizerFindsTranslationsByContextInTheSelectedLanguage()
+        public void LocalizerFindsTranslationsByContextInTheSelectedLanguageButNotFuzzyOnes()
         {
             string directory = Path.Combine(Path.GetTempPath(), "LocalizerTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(directory, "locale", "deu"));
@@ -23,6 +23,7 @@ namespace Common.Tests
                 "msgid \"\"\nmsgstr \"Content-Type: text/plain; charset=UTF-8\\n\"\n\n" +
                 "msgctxt \"Window.Title\"\nmsgid \"Close\"\nmsgstr \"Schlie\u00dfen\"\n\n" +
                 "msgctxt \"Menu\"\nmsgid \"Close\"\nmsgstr \"\"\n\"Beenden\"\n\n" +
+                "#, fuzzy, c-format\nmsgctxt \"Menu\"\nmsgid \"Open\"\nmsgstr \"\u00d6ffnen\"\n\n" +
                 "# plain entry\nmsgid \"Line\\n{0}\"\nmsgstr \"Zeile\\n{0}\"\n");
             try
             {
@@ -35,6 +36,7 @@ namespace Common.Tests
                 Assert.Equal("Schlie\u00dfen", Localizer.Localize("Window.Title", "Close"));
                 Assert.Equal("Beenden", Localizer.Localize("Menu", "Close"));
                 Assert.Equal("Zeile\n{0}", Localizer.Localize("Line\n{0}"));
+                Assert.Equal("Open", Localizer.Localize("Menu", "Open"));
                 Assert.Equal("Close", Localizer.Localize("Close"));
                 Assert.Equal("Open", Localizer.Localize("Window.Title", "Open"));
 
@@ -50,17 +52,19 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void LogFormatsOnlyWhenArgumentsAreGiven()
+        public void LogFormatsOnlyWhenArgumentsAreGivenAndMatch()
         {
             string marker = Guid.NewGuid().ToString("N");
             Logging.FSLogError(Logger.General, marker + " formatted {0}", 42);
             Logger.General.FSLog(marker + " kept {braces}");
+            Logger.General.FSLogWarning(marker + " unmatched {1}", 42);
 
             string logFile = Path.Combine(Path.GetTempPath(), "FSLogging", Process.GetCurrentProcess().ProcessName + ".log");
             string[] lines = Array.FindAll(File.ReadAllLines(logFile), l => l.Contains(marker));
-            Assert.Equal(2, lines.Length);
+            Assert.Equal(3, lines.Length);
             Assert.EndsWith("[General] Error: " + marker + " formatted 42", lines[0]);
             Assert.EndsWith("[General] Log: " + marker + " kept {braces}", lines[1]);
+            Assert.EndsWith("[General] Warning: " + marker + " unmatched {1}", lines[2]);
         }
     }
 }

@@ -17,6 +17,13 @@ namespace EncryptDecryptManaged.Tests
     {
         private const int Timeout = 5000;
 
+        // a wait that does not end fails the test instead of hanging it
+        private static T Await<T>( Task<T> task )
+        {
+            Assert.True( task.Wait( TimeSpan.FromSeconds( 30 ) ), "timed out" );
+            return task.Result;
+        }
+
         private static int FreePort()
         {
             TcpListener listener = new TcpListener( IPAddress.Loopback, 0 );
@@ -34,7 +41,7 @@ namespace EncryptDecryptManaged.Tests
             Task<uint> accept = Task.Run( () => server.Connect( port, Timeout ) );
             SslClient client = new SslClient();
             Assert.True( SpinWait.SpinUntil( () => client.Connect( "127.0.0.1", port, Timeout ) == S_OK, Timeout ) );
-            Assert.Equal( S_OK, accept.Result );
+            Assert.Equal( S_OK, Await( accept ) );
             return (server, client);
         }
 
@@ -42,16 +49,17 @@ namespace EncryptDecryptManaged.Tests
         {
             (SslServer server, SslClient client) = ConnectPair();
             Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( EncryptionProtocol.Tls12 ) );
-            Assert.Equal( S_OK, client.Encrypt( EncryptionProtocol.Tls12, false ) );
-            Assert.Equal( S_OK, serverEncrypt.Result );
+            Assert.Equal( S_OK, Await( Task.Run( () => client.Encrypt( EncryptionProtocol.Tls12, false ) ) ) );
+            Assert.Equal( S_OK, Await( serverEncrypt ) );
             return (server, client);
         }
 
         private static void AssertRoundTrip( SslStreamEncryption from, SslStreamEncryption to, byte[] message )
         {
+            byte[] received = null;
             Task<uint> write = Task.Run( () => from.Write( message ) );
-            Assert.Equal( S_OK, to.Read( out byte[] received ) );
-            Assert.Equal( S_OK, write.Result );
+            Assert.Equal( S_OK, Await( Task.Run( () => to.Read( out received ) ) ) );
+            Assert.Equal( S_OK, Await( write ) );
             Assert.Equal( message, received );
         }
 
@@ -87,8 +95,8 @@ namespace EncryptDecryptManaged.Tests
             {
                 string seen = null;
                 Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( certificate, EncryptionProtocol.Tls12 ) );
-                Assert.Equal( S_OK, client.Encrypt( ( sender, remote, chain, errors ) => { seen = remote.Subject; return true; }, EncryptionProtocol.Tls12 ) );
-                Assert.Equal( S_OK, serverEncrypt.Result );
+                Assert.Equal( S_OK, Await( Task.Run( () => client.Encrypt( ( sender, remote, chain, errors ) => { seen = remote.Subject; return true; }, EncryptionProtocol.Tls12 ) ) ) );
+                Assert.Equal( S_OK, Await( serverEncrypt ) );
                 Assert.Equal( "CN=CallerServer", seen );
                 AssertRoundTrip( server, client, new byte[] { 7, 8, 9 } );
             }
@@ -111,8 +119,8 @@ namespace EncryptDecryptManaged.Tests
             Assert.Equal( E_ALREADY_CONNECTED, client.Attach( outgoing ) );
 
             Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( EncryptionProtocol.Tls12 ) );
-            Assert.Equal( S_OK, client.Encrypt( EncryptionProtocol.Tls12, false ) );
-            Assert.Equal( S_OK, serverEncrypt.Result );
+            Assert.Equal( S_OK, Await( Task.Run( () => client.Encrypt( EncryptionProtocol.Tls12, false ) ) ) );
+            Assert.Equal( S_OK, Await( serverEncrypt ) );
             AssertRoundTrip( client, server, new byte[] { 5, 6 } );
         }
 
@@ -165,7 +173,8 @@ namespace EncryptDecryptManaged.Tests
                 client.Disconnect();
                 Assert.False( client.Connected || client.Encrypted );
 
-                uint result = server.Read( out byte[] data );
+                byte[] data = null;
+                uint result = Await( Task.Run( () => server.Read( out data ) ) );
                 Assert.Equal( E_PEER_DISCONNECT, result );
                 Assert.Null( data );
             }
@@ -179,7 +188,7 @@ namespace EncryptDecryptManaged.Tests
             using ( client )
             {
                 Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( EncryptionProtocol.Tls12 ) );
-                Assert.Equal( E_SSL_AUTHENTICATION_FAILED, client.Encrypt( EncryptionProtocol.Tls12, true ) );
+                Assert.Equal( E_SSL_AUTHENTICATION_FAILED, Await( Task.Run( () => client.Encrypt( EncryptionProtocol.Tls12, true ) ) ) );
                 Assert.Equal( SslClient.CertificateValidationResult.ChainErrors, client.CertificateValidation );
                 Assert.False( client.Encrypted );
                 Assert.Equal( E_NOT_ENCRYPTED, client.Write( new byte[] { 1 } ) );
