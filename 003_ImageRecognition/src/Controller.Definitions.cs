@@ -283,9 +283,6 @@ namespace ImageRecognition
             await ProcessMemoryStream(ms, isJPEG, false, scriptName);
          }
          ms?.Dispose();
-         // Cleared again here even when this call was the one dropped, so a dropped call also ends
-         // the in-progress state of the request it skipped.
-         m_requestInProgress = false;
       }
 
       private async void AnalyzeStreamMulti(MemoryStream ms, bool isJpeg, string scriptName)
@@ -295,7 +292,6 @@ namespace ImageRecognition
             await ProcessMemoryStream(ms, isJpeg, true, scriptName);
          }
          ms?.Dispose();
-         m_requestInProgress = false;
       }
 
       private string AnalyzeImageUrl

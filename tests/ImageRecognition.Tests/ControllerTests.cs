@@ -89,7 +89,7 @@ namespace ImageRecognition.Tests
       private sealed class Sink : IImageRecognitionNotification
       {
          public readonly ManualResetEventSlim Complete = new ManualResetEventSlim();
-         public int Started, Processing, Enabled;
+         public int Started, Processing, Enabled, Completed;
          public string Result = "";
 
          public void OnRequestStarted() => Started++;
@@ -98,6 +98,7 @@ namespace ImageRecognition.Tests
 
          public void OnRequestComplete(string result)
          {
+            Completed++;
             Result = result;
             Complete.Set();
          }
@@ -223,11 +224,19 @@ namespace ImageRecognition.Tests
          var controller = new Controller();
          var commands = (IImageRecognitionCommands)controller;
          ThrowsHResult(COMError.E_JAWS_LOCATION_1003, () => commands.AnalyzeCachedAreaAsync("ps0", PSServiceType.PSServiceType_Single));
-         string html = Run(c => c.AnalyzeAreaAsync(10, 20, 50, 50, PSServiceType.PSServiceType_Single), controller: controller);
-         Assert.Contains("A picture 40 by 30 pixels, mostly black.", html);
+         string html;
+         // A red window on the screen around the area.
+         using (var window = new Form { FormBorderStyle = FormBorderStyle.None, BackColor = Color.Red, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(0, 0, 100, 100), ShowInTaskbar = false })
+         {
+            window.Show();
+            window.Refresh();
+            Application.DoEvents();
+            html = Run(c => c.AnalyzeAreaAsync(10, 20, 50, 50, PSServiceType.PSServiceType_Single), controller: controller);
+         }
+         Assert.Contains("A picture 40 by 30 pixels, mostly red.", html);
          string hash = Regex.Match(html, "ps[0-9a-f]{32}").Value;
          ThrowsHResult(COMError.E_JAWS_LOCATION_1004, () => commands.AnalyzeCachedAreaAsync("ps" + new string('0', 32), PSServiceType.PSServiceType_Single));
-         Assert.Contains("A picture 40 by 30 pixels, mostly black.", Run(c => c.AnalyzeCachedAreaAsync(hash, PSServiceType.PSServiceType_Single), controller: controller));
+         Assert.Contains("A picture 40 by 30 pixels, mostly red.", Run(c => c.AnalyzeCachedAreaAsync(hash, PSServiceType.PSServiceType_Single), controller: controller));
       }
 
       [Fact]
@@ -264,6 +273,43 @@ namespace ImageRecognition.Tests
          {
             Assert.Equal(200, thumbnail.Width);
          }
+      }
+
+      [Fact]
+      public void CallsWhileARequestRunsAreDropped()
+      {
+         // A loopback server that holds the request until the test lets it answer.
+         var listener = new HttpListener();
+         int port = FreePort();
+         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+         listener.Start();
+         var received = new ManualResetEventSlim();
+         var answer = new ManualResetEventSlim();
+         listener.BeginGetContext(r =>
+         {
+            var context = listener.EndGetContext(r);
+            received.Set();
+            answer.Wait();
+            context.Response.StatusCode = 500;
+            context.Response.Close();
+         }, null);
+         var sink = new Sink();
+         string picture = Picture(Color.Red, 8, 8);
+         Run($"http://127.0.0.1:{port}", c =>
+         {
+            c.AnalyzeFileAsync(picture, PSServiceType.PSServiceType_Single);
+            Assert.True(received.Wait(TimeSpan.FromSeconds(30)), "no request");
+            // each later call is dropped, whichever service type dropped the one before
+            foreach (var serviceType in new[] { PSServiceType.PSServiceType_Multi, PSServiceType.PSServiceType_Single, PSServiceType.PSServiceType_Multi })
+            {
+               c.AnalyzeFileAsync(picture, serviceType);
+               Thread.Sleep(1000);
+            }
+            answer.Set();
+         }, sink);
+         Thread.Sleep(500);
+         listener.Close();
+         Assert.Equal((1, 1), (sink.Started, sink.Completed));
       }
 
       [Theory]
