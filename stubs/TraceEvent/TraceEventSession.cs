@@ -39,13 +39,13 @@ namespace Microsoft.Diagnostics.Tracing.Session
         int m_multiFileMB;
         bool m_written;
 
-        public string SessionName { get; }
+        string SessionName { get; }
         public bool StopOnDispose { get; set; } = true;
 
         /// <summary>
         /// The file written to; with MultiFileMB set it carries the file number, as "x.etl" becomes "x1.etl".
         /// </summary>
-        public string FileName => m_multiFileMB > 0 ? Path.ChangeExtension(m_fileName, null) + "1" + Path.GetExtension(m_fileName) : m_fileName;
+        string FileName => m_multiFileMB > 0 ? Path.ChangeExtension(m_fileName, null) + "1" + Path.GetExtension(m_fileName) : m_fileName;
 
         public int MultiFileMB
         {

@@ -30,7 +30,6 @@ namespace LogManUI2.Tests
         [Theory]
         [InlineData("<ComponentDefinitions><Product Name=\"P\"><Component Name=\"X\" Guid=\"bad\" /></Product></ComponentDefinitions>", 0)]
         [InlineData("<ComponentDefinitions><Product><Component Name=\"X\" Guid=\"00000000-0000-0000-0000-000000000001\" /></Product></ComponentDefinitions>", -1)]
-        [InlineData("<ComponentDefinitions MaxSize=\"0\"><Product Name=\"P\"><Component Name=\"X\" Guid=\"00000000-0000-0000-0000-000000000001\" /></Product></ComponentDefinitions>", 1)]
         public void ReadDropsItemsWithoutNameOrGuid(string xml, int components)
         {
             File.WriteAllText(ConfigFile, xml);

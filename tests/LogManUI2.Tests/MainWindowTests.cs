@@ -57,5 +57,30 @@ namespace LogManUI2.Tests
                 Assert.Equal(Path.Combine(Folder, "Edited0001.part.etl"), window.Session.FileName);
             }
         }
+
+        [Fact]
+        public void EditOnAnUnreadableConfigurationShowsAMessageAndNoEditor()
+        {
+            File.WriteAllText(ConfigFile, "not XML");
+            using (var window = new LogManUI(new[] { ConfigFile }))
+            using (var timer = new Timer { Interval = 100 })
+            {
+                Form shown = null;
+                timer.Tick += (sender, e) =>
+                {
+                    shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != window);
+                    if (shown == null)
+                        return;
+                    timer.Stop();
+                    shown.Close();
+                };
+                window.Show();
+                timer.Start();
+                Click(window, "&Edit...");
+
+                Assert.IsNotType<Editor>(shown);
+                Assert.Equal(window.Text, shown.Text);
+            }
+        }
     }
 }

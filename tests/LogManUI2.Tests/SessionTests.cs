@@ -76,5 +76,30 @@ namespace LogManUI2.Tests
                     Assert.Equal("provider 00000000-0000-0000-0000-00000000000c " + expected, lines[2]);
             }
         }
+
+        [Fact]
+        public void AreasThatInheritFollowTheirComponentWhateverTheOrder()
+        {
+            var config = Manager.Read(ConfigFile);
+            config.FileName = null;
+            config.Products[0].Components.RemoveRange(0, 2);
+            var component = config.Products[0].Components[0];
+            component.SubComponents.Clear();
+            component.SubComponents.Add(new ItemSubComponent(component) { Name = "Display", Flag = 2 });
+            component.SubComponents.Add(new ItemSubComponent(component) { Name = "Input", Flag = 4, Selected = true });
+            component.SubComponents.Add(new ItemSubComponent(component) { Name = "Tables", Flag = 7 });
+
+            for (int i = 1; i <= 2; i++)
+            {
+                using (var session = new SystemSession(config))
+                {
+                    session.Start();
+                    var lines = File.ReadAllLines(Path.Combine(Folder, $"LogComponent000{i}.part1.etl"));
+                    Assert.EndsWith("keywords 0x0000000000000010", lines[2]);
+                    session.Stop();
+                }
+                component.SubComponents.Reverse();
+            }
+        }
     }
 }

@@ -54,7 +54,6 @@ namespace LogManUI2
             commandLine = commandLine ?? new string[0];
             if (commandLine.Length > 0 && !String.IsNullOrEmpty(commandLine[0]))
                 m_configFile = Path.GetFullPath(commandLine[0]);
-            buttonEdit.Enabled = m_configFile != null;
 
             if (!IsElevated)
             {
@@ -98,7 +97,9 @@ namespace LogManUI2
             using (var editor = new Editor())
             {
                 editor.LoadFile(m_configFile);
-                if (editor.ShowDialog(this) == DialogResult.OK && editor.Config != null)
+                if (editor.Config == null)
+                    MessageBox.Show(this, "The configuration could not be read: " + m_configFile, Text);
+                else if (editor.ShowDialog(this) == DialogResult.OK)
                     LogConfiguration.Manager.Write(editor.Config, m_configFile);
             }
         }

@@ -189,11 +189,12 @@ namespace LogManUI2
                                     // because C# masks the shift count and 32 would set bit 0
                                     // again.
                                     bitfieldSet |= 1U << (int)subcomp.Flag;
-                                    // One enabled subcomponent turns its component on, even when
-                                    // the component is Off or its product is off.
-                                    compEnabled = true;
                                 }
                             }
+                            // One enabled subcomponent turns its component on, even when the
+                            // component is Off or its product is off; the subcomponents that
+                            // inherit follow the component's own setting, whatever their order.
+                            compEnabled |= bitfieldSet != 0;
                         }
 
                         if (compEnabled)
