@@ -28,9 +28,7 @@ static class CommandLineProcessor
             }
             else if (option == "lang" && i + 1 < args.Length)
             {
-                var language = args[++i];
-                // Other lengths are ignored, so the default stays.
-                if (language.Length == 3 && language.All(char.IsLetter)) Language = language.ToLowerInvariant();
+                Language = args[++i];
             }
         }
     }

@@ -19,7 +19,7 @@ class FrameAnalyzer : IFrameAnalyzer
     {
         using var mat = bitmap.ToMat();
         using var gray = new Mat();
-        Cv2.CvtColor(mat, gray, mat.Channels() == 4 ? ColorConversionCodes.BGRA2GRAY : ColorConversionCodes.BGR2GRAY);
+        Cv2.CvtColor(mat, gray, ColorConversionCodes.BGR2GRAY);
         return (int)Math.Round(Cv2.Mean(gray).Val0 * 100 / 255);
     }
 }

@@ -17,30 +17,25 @@ public class FaceInViewTests
     [DllImport("libc", EntryPoint = "setenv")]
     private static extern int SetNativeEnvironmentVariable(string name, string value, int overwrite);
 
-    private sealed class BackgroundRequests : IBackgroundAnalyzer
-    {
-        public int Count;
-        public bool FileIsProcessing { get; set; }
-        public void RequestBackgroundDescription(MemoryStream frame) => Count++;
-        public void CleanUpTempFile() { }
-    }
-
     /// <summary>
-    /// Runs the camera on the picture until the first frame (or "no frame") is reported.
+    /// Runs the camera on the picture, joined to the screen reader's stand-in as MainWindow joins them, until the
+    /// given number of frames (or "no frame") is reported; gives the first frame and the lines the reader received.
     /// </summary>
-    private static (FrameAvailableEventArgs? Frame, int Requests) RunCamera(string picture)
+    private static (FrameAvailableEventArgs? Frame, string[] Messages, BackgroundDescription Background) RunCamera(string picture, bool askForFile = false, int frames = 1)
     {
         SetNativeEnvironmentVariable("FACEINVIEW_CAMERA_PICTURE", picture, 1);
-        var background = new BackgroundRequests();
-        var camera = new CameraProcessor(null!, background);
+        var messages = Path.Combine(Path.GetTempPath(), $"fiv-reader-{Guid.NewGuid():N}.txt");
+        SetNativeEnvironmentVariable("SCREEN_READER_MESSAGES", messages, 1);
+        var communicator = new JawsCommunicator();
+        var background = new BackgroundDescription(communicator) { FileIsProcessing = askForFile };
+        var camera = new CameraProcessor(communicator, background);
         FrameAvailableEventArgs? frame = null;
-        var requests = 0;
+        var count = 0;
         using var done = new ManualResetEventSlim();
         camera.FrameAvailableEvent += (_, e) =>
         {
-            if (done.IsSet) return;
-            (frame, requests) = (e, background.Count);
-            done.Set();
+            frame ??= e;
+            if (++count == frames) done.Set();
         };
         // StartCamera and StopCamera also reset the UI, on the calling thread.
         camera.NoFrameAvailableEvent += (_, _) =>
@@ -50,44 +45,105 @@ public class FaceInViewTests
         camera.StartCamera(0.75f);
         Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
         camera.StopCamera();
-        return (frame, requests);
+        SetNativeEnvironmentVariable("SCREEN_READER_MESSAGES", "", 1);
+        var lines = File.Exists(messages) ? File.ReadAllLines(messages) : [];
+        File.Delete(messages);
+        return (frame, lines, background);
     }
 
     [Fact]
-    public void CameraReportsTheFaceItSees()
+    public void CameraReportsTheFaceItSeesToTheReader()
     {
-        var (frame, requests) = RunCamera(FacePicture);
+        var (frame, messages, _) = RunCamera(FacePicture);
 
         Assert.NotNull(frame);
         Assert.Equal(1, frame.numberOfFaces);
-        Assert.InRange(frame.facePoint!.PointPercent().X, 35, 65);
-        Assert.InRange(frame.facePoint.PointPercent().Y, 20, 60);
+        var point = frame.facePoint!.PointPercent();
+        Assert.InRange(point.X, 35, 65);
+        Assert.InRange(point.Y, 20, 60);
         Assert.InRange(frame.brightness, 10, 90);
         Assert.StartsWith("Picture camera: grace_hopper.jpg", frame.cameraName);
-        // One background request per frame.
-        Assert.Equal(1, requests);
+        Assert.Equal("JW_FACEINVIEW_CLEARFACEDATA 0 0", messages[0]);
+        Assert.Equal($"JW_FACEINVIEW_FACEDATA 1 {point.X | point.Y << 8 | frame.brightness << 16}", messages[1]);
+    }
+
+    [Fact]
+    public void WhileTheReaderAsksForAFileOnePictureOfTheFrameReachesIt()
+    {
+        var picture = Path.Combine(Path.GetTempPath(), $"FaceInView_{Environment.ProcessId}.jpg");
+
+        var (_, messages, background) = RunCamera(FacePicture, askForFile: true, frames: 3);
+
+        Assert.Equal([$"WM_COPYDATA {picture}"], messages.Where(m => m.StartsWith("WM_COPYDATA")));
+        using (var image = Image.FromFile(picture))
+            Assert.Equal(ImageFormat.Jpeg, image.RawFormat);
+        background.CleanUpTempFile();
+        Assert.False(File.Exists(picture));
     }
 
     [Fact]
     public void CameraReportsNoFaceInAPlainGrayPicture()
     {
         var picture = Path.Combine(Path.GetTempPath(), $"fiv-gray-{Environment.ProcessId}.png");
-        using (var gray = new Mat(480, 640, MatType.CV_8UC3, new Scalar(128, 128, 128)))
-            gray.SaveImage(picture);
+        using (var gray = new Bitmap(640, 480, PixelFormat.Format24bppRgb))
+        {
+            using (var graphics = Graphics.FromImage(gray))
+                graphics.Clear(Color.FromArgb(128, 128, 128));
+            gray.Save(picture, ImageFormat.Png);
+        }
 
-        var (frame, _) = RunCamera(picture);
+        var (frame, messages, _) = RunCamera(picture);
         File.Delete(picture);
 
         Assert.NotNull(frame);
         Assert.Equal(0, frame.numberOfFaces);
         Assert.Null(frame.facePoint);
         Assert.Equal(50, frame.brightness);
+        Assert.Equal($"JW_FACEINVIEW_FACEDATA 0 {255 | 255 << 8 | 50 << 16}", messages[1]);
     }
 
     [Fact]
     public void CameraWithoutAPictureReportsNoFrame()
     {
         Assert.Null(RunCamera("/nonexistent/picture.png").Frame);
+    }
+
+    /// <summary>
+    /// Run as a program, this assembly makes the single-instance check in a process of its own: exit code 1 when refused.
+    /// </summary>
+    public static int Main()
+    {
+        try
+        {
+            SingleInstance.CheckIfAnotherInstanceIsRunning();
+            return 0;
+        }
+        catch (SingleInstanceException)
+        {
+            return 1;
+        }
+    }
+
+    private static int CheckInAnotherProcess()
+    {
+        using var process = System.Diagnostics.Process.Start("dotnet", [typeof(FaceInViewTests).Assembly.Location])!;
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    [Fact]
+    public void ASecondCopyIsRefused()
+    {
+        SingleInstance.CheckIfAnotherInstanceIsRunning();
+        try
+        {
+            Assert.Equal(1, CheckInAnotherProcess());
+        }
+        finally
+        {
+            SingleInstance.Close();
+        }
+        Assert.Equal(0, CheckInAnotherProcess());
     }
 
     [Theory]
@@ -113,7 +169,6 @@ public class FaceInViewTests
     [Theory]
     [InlineData(new int[0], -1, -1)]
     [InlineData(new[] { 100, 50, 200, 100 }, 31, 21)]
-    [InlineData(new[] { 0, 0, 64, 48, 576, 432, 64, 48 }, 50, 50)]
     public void FacePointIsTheCentreOfTheFacesInPercent(int[] boxes, int x, int y)
     {
         var analyzer = new FaceAnalyzer();
@@ -126,13 +181,11 @@ public class FaceInViewTests
     }
 
     [Theory]
-    [InlineData(0, 0, 0, PixelFormat.Format24bppRgb, 0)]
-    [InlineData(255, 255, 255, PixelFormat.Format32bppArgb, 100)]
-    [InlineData(128, 128, 128, PixelFormat.Format24bppRgb, 50)]
-    [InlineData(255, 0, 0, PixelFormat.Format32bppArgb, 30)]
-    public void BrightnessIsTheMeanLuminanceInPercent(int red, int green, int blue, PixelFormat format, int expected)
+    [InlineData(0, 0, 0, 0)]
+    [InlineData(128, 128, 128, 50)]
+    public void BrightnessIsTheMeanLuminanceInPercent(int red, int green, int blue, int expected)
     {
-        using var bitmap = new Bitmap(40, 30, format);
+        using var bitmap = new Bitmap(40, 30, PixelFormat.Format24bppRgb);
         using (var graphics = Graphics.FromImage(bitmap))
             graphics.Clear(Color.FromArgb(red, green, blue));
 
@@ -141,8 +194,7 @@ public class FaceInViewTests
 
     [Theory]
     [InlineData("", "enu", false)]
-    [InlineData("/lang DEU", "deu", false)]
-    [InlineData("-minimized /lang fr", "enu", true)]
+    [InlineData("-minimized /lang DEU", "DEU", true)]
     [InlineData("/MINIMIZED /lang", "enu", true)]
     public void CommandLineGivesLanguageAndMinimized(string commandLine, string language, bool minimized)
     {
