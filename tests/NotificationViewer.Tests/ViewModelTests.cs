@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Input;
 
 using CommunityToolkit.Mvvm.Messaging;
@@ -26,7 +27,6 @@ public sealed class ViewModelTests : IDisposable
     private readonly TelemetryInterop m_telemetry = new();
     private readonly NotificationManagerInterop m_store;
     private readonly List<ErrorMessage> m_errors = new();
-    private readonly List<bool> m_jaws = new();
     private Action<CreateRuleViewModel>? m_edit;
 
     public ViewModelTests()
@@ -48,6 +48,10 @@ public sealed class ViewModelTests : IDisposable
         m_messenger.Register<RuleValidationErrorMessage>(this, (_, m) => m_errors.Add(m));
     }
 
+    // The screen reader's stand-in (stubs/Win32) reads the native environment, which Environment.SetEnvironmentVariable leaves alone.
+    [DllImport("libc", EntryPoint = "setenv")]
+    private static extern int SetNativeEnvironmentVariable(string name, string value, int overwrite);
+
     public void Dispose()
     {
         m_store.Dispose();
@@ -67,9 +71,11 @@ public sealed class ViewModelTests : IDisposable
         Assert.Equal("2", history.SelectedNotification?.Id);
         Assert.Equal("3", Sent("History")["Count"]);
 
+        // The history window refreshes when the view model says the store changed.
+        history.RefreshNeeded += (_, _) => history.RefreshHistoryCommand.Execute(null);
         history.SelectedNotification = history.NotificationHistory[1];
         AddNotification("4", "Meeting", "Calendar", 0);
-        history.RefreshHistoryCommand.Execute(null);
+        SignalStoreChanged();
         Assert.Equal(new[] { "4", "2", "3", "1" }, history.NotificationHistory.Select(n => n.Id));
         Assert.Equal("3", history.SelectedNotification?.Id);
     }
@@ -77,6 +83,8 @@ public sealed class ViewModelTests : IDisposable
     [Fact]
     public void RulesSwitchGatesCommandsAndTellsScreenReader()
     {
+        string messages = Path.Combine(m_dir, "reader.txt");
+        SetNativeEnvironmentVariable("SCREEN_READER_MESSAGES", messages, 1);
         var history = History();
         ICommand[] commands = { history.CreateRuleCommand, history.DontShowInHistoryCommand, history.ManageRulesCommand };
         Assert.All(commands, c => Assert.False(c.CanExecute(null)));
@@ -89,7 +97,8 @@ public sealed class ViewModelTests : IDisposable
 
         history.ShouldEnableRules = false;
         Assert.All(commands, c => Assert.False(c.CanExecute(null)));
-        Assert.Equal(new[] { true, false }, m_jaws);
+        SetNativeEnvironmentVariable("SCREEN_READER_MESSAGES", "", 1);
+        Assert.Equal(new[] { "JW_NOTIFICATIONMANAGER_ENABLERULES 1 0", "JW_NOTIFICATIONMANAGER_ENABLERULES 0 0" }, File.ReadAllLines(messages));
         Assert.True(History("/EnableRules").ShouldEnableRules);
     }
 
@@ -187,6 +196,28 @@ public sealed class ViewModelTests : IDisposable
     }
 
     [Fact]
+    public void SoundIsChosenFromTheSharedSoundsFolderAndPlayRefusesWhatIsMissing()
+    {
+        var config = Config("/SharedSettingsPath:" + m_dir, "/Language:deu");
+        string chosen = Path.Combine(Directory.CreateDirectory(Path.Combine(m_dir, "deu", "Sounds")).FullName, "chime.wav");
+        File.WriteAllText(chosen, "");
+        // The window's file dialog opens in that folder; the user picks the file there.
+        m_messenger.Register<UserSoundFileRequestMessage>(this, (_, m) => m.Reply(Path.Combine(config.SharedSettingsPath, config.Language, "Sounds", "chime.wav")));
+        m_messenger.Register<CreateRuleSeedRequestMessage>(this, (_, m) => m.Reply(new RuleData { MatchText = "x" }));
+        var editor = new CreateRuleViewModel(m_store, m_telemetry, m_messenger);
+        editor.SelectedSpeechAction = editor.SpeechActions.Single(a => a.ActionType == SpeechActionType.PlaySound);
+
+        editor.PlaySoundCommand.Execute(null);
+        editor.SelectedSpeechAction.ActionParameter = Path.Combine(m_dir, "missing.wav");
+        editor.PlaySoundCommand.Execute(null);
+        Assert.Equal(new[] { LocalizedStrings.SoundNotSpecifiedError, LocalizedStrings.SoundNotFoundError }, m_errors.Select(e => e.Message));
+
+        editor.SelectSoundCommand.Execute(null);
+        editor.CreateRuleCommand.Execute(null);
+        Assert.Equal(chosen, Assert.Single(m_store.GetAllRules()).SpeechAction.ActionParameter);
+    }
+
+    [Fact]
     public void CommandLineParsesSwitches()
     {
         var line = new CommandLine(new[] { "/Language:deu", "/usersettingspath:/tmp/u", "-SharedSettingsPath:C:\\Shared", "/DebugMode", "/EnableRules:false" });
@@ -200,7 +231,13 @@ public sealed class ViewModelTests : IDisposable
     private AppConfig Config(params string[] args) => new(new CommandLine(args.Append("/UserSettingsPath:" + m_dir).ToArray()));
 
     private HistoryViewModel History(params string[] args) =>
-        new(Config(args), m_store, m_store, new Jaws(m_jaws), m_telemetry, m_messenger) { IsActive = true };
+        new(Config(args), m_store, m_store, new JawsCommunicator(), m_telemetry, m_messenger) { IsActive = true };
+
+    /// <summary>
+    /// What the store's change signal does: a Windows named event, which Linux lacks, raises NotificationsChanged.
+    /// </summary>
+    private void SignalStoreChanged() =>
+        ((EventHandler?)typeof(NotificationManagerInterop).GetField(nameof(NotificationManagerInterop.NotificationsChanged), BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(m_store))?.Invoke(m_store, EventArgs.Empty);
 
     /// <summary>
     /// Adds a notification through the interop's own declaration of the store's SaveNotification.
@@ -221,10 +258,5 @@ public sealed class ViewModelTests : IDisposable
         {
             return TelemetryDataPoint.Sent.Last(p => p.Name == "NotificationViewer." + name).Attributes.ToDictionary(a => a.Name, a => a.Value);
         }
-    }
-
-    private sealed class Jaws(List<bool> sent) : IJawsCommunicator
-    {
-        public void SetEnableRules(bool enabled) => sent.Add(enabled);
     }
 }
