@@ -200,6 +200,13 @@ namespace EncryptDecryptManaged
                     CertificateValidation = CertificateValidationResult.VerifyFailed;
                     return false;
                 }
+
+                // Verify() does not check the host name
+                if ( ( sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch ) != 0 )
+                {
+                    CertificateValidation = CertificateValidationResult.PolicyErrors;
+                    return false;
+                }
             }
             else
             {

@@ -18,6 +18,7 @@ namespace EncryptDecryptManaged
         }
 
         protected const string HostName = "SslServer";
+        private const int InitialReadSize = 64 * 1024;
 
         protected readonly Object m_connectionLock = new Object();
         protected TcpClient m_connection = null;
@@ -202,10 +203,17 @@ namespace EncryptDecryptManaged
                 return SslStreamEncryptionErrors.E_READ_EMPTY_PACKET;
             }
 
-            Byte[] buffer = new Byte[size];
+            // the buffer grows as the payload arrives, so a length prefix alone does not allocate its whole size
+            Byte[] buffer = new Byte[Math.Min( size, InitialReadSize )];
             try
             {
                 int bytesRead = ReadAsync( ssl, buffer ).GetAwaiter().GetResult();
+                while ( bytesRead == buffer.Length && bytesRead < size )
+                {
+                    Array.Resize( ref buffer, (int)Math.Min( size, 2L * buffer.Length ) );
+                    bytesRead = ReadAsync( ssl, buffer, bytesRead ).GetAwaiter().GetResult();
+                }
+
                 if ( bytesRead == 0 )
                 {
                     return SslStreamEncryptionErrors.E_PEER_DISCONNECT;
@@ -408,9 +416,8 @@ namespace EncryptDecryptManaged
             }
         }
 
-        protected async Task<int> ReadAsync( SslStream ssl, Byte[] buffer )
+        protected async Task<int> ReadAsync( SslStream ssl, Byte[] buffer, int total = 0 )
         {
-            int total = 0;
             while ( total < buffer.Length )
             {
                 int bytesRead = await ssl.ReadAsync( buffer, total, buffer.Length - total );

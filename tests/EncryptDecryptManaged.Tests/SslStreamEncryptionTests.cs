@@ -34,10 +34,10 @@ namespace EncryptDecryptManaged.Tests
         }
 
         // the server listens on its own thread; the client retries until the listener is up
-        private static (SslServer, SslClient) ConnectPair()
+        private static (SslServer, SslClient) ConnectPair( SslServer server = null )
         {
             int port = FreePort();
-            SslServer server = new SslServer();
+            server ??= new SslServer();
             Task<uint> accept = Task.Run( () => server.Connect( port, Timeout ) );
             SslClient client = new SslClient();
             Assert.True( SpinWait.SpinUntil( () => client.Connect( "127.0.0.1", port, Timeout ) == S_OK, Timeout ) );
@@ -45,9 +45,9 @@ namespace EncryptDecryptManaged.Tests
             return (server, client);
         }
 
-        private static (SslServer, SslClient) EncryptedPair()
+        private static (SslServer, SslClient) EncryptedPair( SslServer server = null )
         {
-            (SslServer server, SslClient client) = ConnectPair();
+            (server, SslClient client) = ConnectPair( server );
             Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( EncryptionProtocol.Tls12 ) );
             Assert.Equal( S_OK, Await( Task.Run( () => client.Encrypt( EncryptionProtocol.Tls12, false ) ) ) );
             Assert.Equal( S_OK, Await( serverEncrypt ) );
@@ -177,6 +177,63 @@ namespace EncryptDecryptManaged.Tests
                 uint result = Await( Task.Run( () => server.Read( out data ) ) );
                 Assert.Equal( E_PEER_DISCONNECT, result );
                 Assert.Null( data );
+            }
+        }
+
+        // a server that writes bytes of its own choosing on the encrypted stream
+        private class RawServer : SslServer
+        {
+            public void WriteRaw( byte[] bytes ) => m_ssl.Write( bytes );
+        }
+
+        [Fact]
+        public void LengthPrefixBeyondThePayload_FailsTheRead()
+        {
+            using RawServer server = new RawServer();
+            using SslClient client = EncryptedPair( server ).Item2;
+
+            // the prefix announces int.MaxValue bytes, three follow, then the server goes away
+            server.WriteRaw( BitConverter.GetBytes( int.MaxValue ).Concat( new byte[] { 1, 2, 3 } ).ToArray() );
+            server.Disconnect();
+            byte[] data = null;
+            Assert.Equal( E_IMCOMPLETE_MESSAGE, Await( Task.Run( () => client.Read( out data ) ) ) );
+            Assert.Null( data );
+        }
+
+        // the server presents a certificate that the client's store trusts, issued for the client's host name or another
+        [Theory]
+        [InlineData( "SslServer", SslClient.CertificateValidationResult.Passed )]
+        [InlineData( "OtherServer", SslClient.CertificateValidationResult.PolicyErrors )]
+        public void ValidatingClient_ChecksTheHostNameOfATrustedCertificate( string name, SslClient.CertificateValidationResult expected )
+        {
+            using RSA key = RSA.Create( 2048 );
+            CertificateRequest request = new CertificateRequest( "CN=" + name, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1 );
+            SubjectAlternativeNameBuilder alternativeNames = new SubjectAlternativeNameBuilder();
+            alternativeNames.AddDnsName( name );
+            request.CertificateExtensions.Add( alternativeNames.Build() );
+            request.CertificateExtensions.Add( new X509BasicConstraintsExtension( true, false, 0, true ) );
+            using X509Certificate2 created = request.CreateSelfSigned( DateTimeOffset.Now.AddMinutes( -1 ), DateTimeOffset.Now.AddDays( 1 ) );
+            using X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12( created.Export( X509ContentType.Pfx ), null );
+
+            using X509Store root = new X509Store( StoreName.Root, StoreLocation.CurrentUser );
+            root.Open( OpenFlags.ReadWrite );
+            root.Add( new X509Certificate2( certificate.RawData ) );
+            try
+            {
+                (SslServer server, SslClient client) = ConnectPair();
+                using ( server )
+                using ( client )
+                {
+                    Task<uint> serverEncrypt = Task.Run( () => server.Encrypt( certificate, EncryptionProtocol.Tls12 ) );
+                    uint result = Await( Task.Run( () => client.Encrypt( EncryptionProtocol.Tls12, true ) ) );
+                    Await( serverEncrypt );
+                    Assert.Equal( expected, client.CertificateValidation );
+                    Assert.Equal( expected == SslClient.CertificateValidationResult.Passed ? S_OK : E_SSL_AUTHENTICATION_FAILED, result );
+                }
+            }
+            finally
+            {
+                root.Remove( new X509Certificate2( certificate.RawData ) );
             }
         }
 
