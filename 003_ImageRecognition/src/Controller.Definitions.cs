@@ -58,6 +58,7 @@ namespace ImageRecognition
       {
          lock (m_timerLock)
          {
+            m_inProgressTimer?.Dispose();
             m_inProgressTimer = new SignalTimer();
             m_inProgressTimer.Start(4000, this, OnProgressNotification);
          }
@@ -274,11 +275,23 @@ namespace ImageRecognition
          }
       }
 
+      // Checks and sets the in-progress flag in one step, so of two calls arriving together only one
+      // starts a request.
+      private bool TryStartRequest()
+      {
+         lock (m_timerLock)
+         {
+            bool start = !m_requestInProgress;
+            m_requestInProgress = true;
+            return start;
+         }
+      }
+
       private async void AnalyzeStream(MemoryStream ms, bool isJPEG, string scriptName)
       {
          // A call made while another request runs is dropped without notifying the host, but its
          // stream is still disposed below.
-         if (!m_requestInProgress)
+         if (TryStartRequest())
          {
             await ProcessMemoryStream(ms, isJPEG, false, scriptName);
          }
@@ -287,7 +300,7 @@ namespace ImageRecognition
 
       private async void AnalyzeStreamMulti(MemoryStream ms, bool isJpeg, string scriptName)
       {
-         if (!m_requestInProgress)
+         if (TryStartRequest())
          {
             await ProcessMemoryStream(ms, isJpeg, true, scriptName);
          }
@@ -459,7 +472,8 @@ namespace ImageRecognition
             }
             // A clone is kept because the captured bitmap is disposed at the end of the using
             // block; the clone outlives it so a later AnalyzeCachedAreaAsync can resend the same
-            // area. Each capture replaces the previous clone without disposing it.
+            // area. Each capture disposes the previous clone and replaces it.
+            m_cachedAreaBitmap?.Dispose();
             m_cachedAreaBitmap = (Bitmap)image.Clone();
 
             var ms = new MemoryStream();
