@@ -172,6 +172,7 @@ public sealed class ViewModelTests : IDisposable
 
     [Theory]
     [InlineData("", SpeechActionType.Mute, "", BrailleActionType.FlashMessage, "", "MatchText", "MatchTextNotSpecifiedError")]
+    [InlineData("   ", SpeechActionType.Mute, "", BrailleActionType.FlashMessage, "", "MatchText", "MatchTextNotSpecifiedError")]
     [InlineData("x", SpeechActionType.Shorten, "", BrailleActionType.FlashMessage, "", "SelectedSpeechAction", "ShortSpeechTextNotSpecifiedError")]
     [InlineData("x", SpeechActionType.PlaySound, "", BrailleActionType.FlashMessage, "", "SelectedSpeechAction", "SoundNotSpecifiedError")]
     [InlineData("x", SpeechActionType.PlaySound, "missing.wav", BrailleActionType.FlashMessage, "", "SelectedSpeechAction", "SoundNotFoundError")]

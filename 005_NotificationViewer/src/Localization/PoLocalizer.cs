@@ -62,10 +62,12 @@ namespace NotificationViewer.Localization
 			//We have to set CurrentCulture here instead of using locale.ini because locale.ini is lazy loaded and the other assemblies
 			//loaded by the app will trigger the lazy load before this point is reached.
 			string twoLetterCode = language.Substring(0, 2);
-			foreach (var cInfo in System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.NeutralCultures))
+			foreach (var cInfo in System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.NeutralCultures)
+				.OrderByDescending(c => string.Equals(language, c.ThreeLetterWindowsLanguageName, StringComparison.OrdinalIgnoreCase)))
 			{
 				// Matches the first two letters of the three-letter code against each neutral
-				// culture's Windows language name, and the first match wins.
+				// culture's Windows language name; cultures whose whole name is the code come
+				// first, so a variant sharing those letters (cht, chs) is not taken for it.
 				if (string.Equals(twoLetterCode, cInfo.ThreeLetterWindowsLanguageName.Substring(0, 2), StringComparison.OrdinalIgnoreCase))
 				{
 					// If the matching culture already has the current language, the current

@@ -294,6 +294,8 @@ internal class NotificationManagerInterop : INotificationProvider, IRuleProvider
                 break;
             }
         }
+
+        modifyEvent.Dispose();
     }
 
     /// <summary>

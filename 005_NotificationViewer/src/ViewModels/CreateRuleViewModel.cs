@@ -270,8 +270,8 @@ namespace NotificationViewer.ViewModels
 
         private bool ValidateRule()
         {
-            // Only null or empty text is rejected here.
-            if (string.IsNullOrEmpty(MatchText))
+            // Null, empty or blank text is rejected here, since the saved text is trimmed.
+            if (string.IsNullOrWhiteSpace(MatchText))
             {
                 Messenger.Send(new RuleValidationErrorMessage("MatchText", LocalizedStrings.MatchTextNotSpecifiedError));
                 return false;

@@ -18,7 +18,7 @@ namespace NotificationViewer.Views.Behaviors
             DependencyProperty.RegisterAttached(
                 "FlowDirectionFollowsCulture",
                 typeof(bool),
-                typeof(FocusBehavior),
+                typeof(WindowBehavior),
                 new PropertyMetadata(false, new PropertyChangedCallback(OnFlowDirectionFollowsCultureChanged)));
 
         public static bool GetFlowDirectionFollowsCulture(DependencyObject obj) => (bool)obj.GetValue(FlowDirectionFollowsCultureProperty);
