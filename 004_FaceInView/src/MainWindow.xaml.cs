@@ -103,7 +103,8 @@ public partial class MainWindow
         FSLogging.Logging.FSLogError(Logger.Base, $"Exception: {exception.ExceptionObject}");
         MessageBox.Show(LocalizerDotNetAPI.Localizer.Localize("FaceInView.ErrorMessage", "Unhandled exception. Face in View will now close."));
 
-        Close();
+        // The exception may come from a worker thread, such as the camera's.
+        Dispatcher.Invoke(Close);
     }
 
     /// <summary>

@@ -106,12 +106,15 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
         if (hBitmap == IntPtr.Zero)
             return null;
 
-        var bitmapOriginal = Image.FromHbitmap(hBitmap);
+        using var bitmapOriginal = Image.FromHbitmap(hBitmap);
         VideoCaptureDriverInterop.DeleteObject(hBitmap);
-        var bitmap = ResizeImage(bitmapOriginal);
+        using var bitmap = ResizeImage(bitmapOriginal);
         // BGRA2BGR requires four-channel input, so this step expects a 32-bit bitmap.
         var mat = RemoveAlpha(bitmap);
         var croppedMat = CropImage(mat);
+        // A cropped region keeps its own reference to the pixels, so the whole matrix can go.
+        if (croppedMat != mat)
+            mat.Dispose();
 
         return new VideoFrame(croppedMat);
     }
@@ -154,7 +157,7 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
 
     static Mat RemoveAlpha(Bitmap bitmap)
     {
-        var img1 = bitmap.ToMat();
+        using var img1 = bitmap.ToMat();
         var img2 = new Mat();
         Cv2.CvtColor(img1, img2, ColorConversionCodes.BGRA2BGR);
 

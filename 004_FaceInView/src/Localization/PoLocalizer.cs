@@ -45,7 +45,9 @@ class PoLocalizer
         // The language must have at least two characters, or Substring throws into the outer
         // catch. For example, "ENU" is matched on "EN".
         var twoLetterLanguageName = language.Substring(0, 2);
-        foreach (var cultureInfo in CultureInfo.GetCultures(CultureTypes.NeutralCultures))
+        // Cultures whose Windows name is the whole code come first, so "CHT" is not taken for "CHS".
+        foreach (var cultureInfo in CultureInfo.GetCultures(CultureTypes.NeutralCultures)
+                     .OrderByDescending(c => String.Equals(language, c.ThreeLetterWindowsLanguageName, StringComparison.OrdinalIgnoreCase)))
         {
             if (String.Equals(twoLetterLanguageName, cultureInfo.ThreeLetterWindowsLanguageName.Substring(0, 2), StringComparison.OrdinalIgnoreCase))
             {
