@@ -11,7 +11,7 @@ namespace LogManUI2.Tests
         {
             var config = Manager.Read(ConfigFile);
             config.Products[0].Components[0].Comment = "first";
-            Manager.Write(config, ConfigFile);
+            Assert.True(Manager.Write(config, ConfigFile));
 
             var text = File.ReadAllText(ConfigFile);
             Assert.Contains("Extra=\"kept\"", text);
@@ -25,6 +25,10 @@ namespace LogManUI2.Tests
             Assert.Equal(new[] { "A", "B", "C" }, back.Products[0].Components.ConvertAll(c => c.Name));
             Assert.Equal(new bool?[] { null, false, true }, back.Products[0].Components[1].SubComponents.ConvertAll(s => s.Selected));
             Assert.Equal(5u, back.Products[0].Components[1].SubComponents[2].Flag);
+
+            // A place that cannot be written is reported, and the file read before is still there.
+            Assert.False(Manager.Write(config, Path.Combine(ConfigFile, "config.xml")));
+            Assert.Equal(text, File.ReadAllText(ConfigFile));
         }
 
         [Theory]

@@ -30,6 +30,8 @@ namespace LogManUI2.Tests
         [Fact]
         public void TreeAndGridShowTheConfiguration()
         {
+            // A second load replaces the first.
+            m_editor.LoadFile(ConfigFile);
             var product = m_tree.Nodes.Cast<TreeNode>().Single();
             Assert.Equal("P, On", product.Text);
             Assert.Equal(new[] { "A, Inherit, Error", "B, Inherit, Default", "C, Off, Default" }, product.Nodes.Cast<TreeNode>().Select(n => n.Text));

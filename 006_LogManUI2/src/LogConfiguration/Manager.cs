@@ -169,13 +169,17 @@ namespace LogConfiguration
             return null;
         }
 
-        public static void Write(ItemConfiguration config, string configFile)
+        /// <summary>
+        /// False when the file could not be written; the old file then stays where it was.
+        /// </summary>
+        public static bool Write(ItemConfiguration config, string configFile)
         {
+            string targetFile = null;
             try
             {
                 // The XML is built in a temporary file first, so the target is replaced only after
                 // the whole document has been written.
-                var targetFile = Microsoft.VisualBasic.FileIO.FileSystem.GetTempFileName();
+                targetFile = Microsoft.VisualBasic.FileIO.FileSystem.GetTempFileName();
                 using (var writer = new StreamWriter(targetFile))
                 {
                     var settings = new XmlWriterSettings() { Indent = true };
@@ -260,6 +264,10 @@ namespace LogConfiguration
                         xmlWriter.WriteEndElement();
                     }
                 }
+                // The new file is moved beside the target first, so a failure there (access, disk)
+                // leaves the old file in place, and no temporary file is left behind.
+                var newFile = configFile + ".new";
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(targetFile, newFile, true);
                 // The old file goes to the Recycle Bin instead of being deleted outright, leaving
                 // a copy to recover.
                 if (File.Exists(configFile))
@@ -270,17 +278,21 @@ namespace LogConfiguration
                         Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin
                     );
                 }
-                // Copies rather than moves, so the temporary file is left behind; an error dialog
-                // may be shown before the exception is swallowed.
-                Microsoft.VisualBasic.FileIO.FileSystem.CopyFile(
-                    targetFile,
+                // An error dialog may be shown before the exception is caught.
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(
+                    newFile,
                     configFile,
                     Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs
                 );
+                return true;
             }
             catch (Exception)
             {
+                // A temporary file that was not moved is not left behind either.
+                if (File.Exists(targetFile))
+                    File.Delete(targetFile);
             }
+            return false;
         }
     }
 }

@@ -77,11 +77,9 @@ namespace LogManUI2
         private void LoadConfiguration()
         {
             // A size of 0 leaves the box empty instead of showing "0".
-            if (Config.MaxSizeInMB > 0)
-                txtMaxSize.Text = Config.MaxSizeInMB.ToString();
+            txtMaxSize.Text = Config.MaxSizeInMB > 0 ? Config.MaxSizeInMB.ToString() : "";
 
-            if (!String.IsNullOrEmpty(Config.FileName))
-                txtFileName.Text = Config.FileName;
+            txtFileName.Text = Config.FileName ?? "";
         }
 
         private void LoadProducts()
@@ -287,6 +285,14 @@ namespace LogManUI2
 
         private void LoadProductsTreeView(bool multipleProducts = false, bool clear = true)
         {
+            // The nodes and rows of a configuration loaded before are dropped with the objects
+            // they edit.
+            if (clear)
+            {
+                treeConfig.Nodes.Clear();
+                gridComponents.Rows.Clear();
+            }
+
             if (Config == null)
                 return;
 
@@ -452,6 +458,19 @@ namespace LogManUI2
             }
 
             UpdateTreeView(target);
+
+            // The Log? column follows the new setting: the rows are rebuilt once the grid has
+            // finished this edit, keeping the current cell.
+            if (col == "colSelected")
+            {
+                BeginInvoke(new Action(() =>
+                {
+                    var current = gridComponents.CurrentCellAddress;
+                    UpdateGridView(treeConfig.SelectedNode);
+                    if (current.Y >= 0)
+                        gridComponents.CurrentCell = gridComponents[current.X, current.Y];
+                }));
+            }
         }
 
         private void gridComponents_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
@@ -688,12 +707,14 @@ namespace LogManUI2
                     e.Handled = true;
                     // The dialog edits the node's tagged object. The node text and grid are
                     // rebuilt only when it returns OK.
-                    var dialog = new NodeDialog();
-                    dialog.Tag = node.Tag;
-                    if (dialog.ShowDialog(this) == DialogResult.OK)
+                    using (var dialog = new NodeDialog())
                     {
-                        node.Text = GetDescription(node.Tag);
-                        UpdateGridView(node);
+                        dialog.Tag = node.Tag;
+                        if (dialog.ShowDialog(this) == DialogResult.OK)
+                        {
+                            node.Text = GetDescription(node.Tag);
+                            UpdateGridView(node);
+                        }
                     }
                     return;
 

@@ -99,8 +99,8 @@ namespace LogManUI2
                 editor.LoadFile(m_configFile);
                 if (editor.Config == null)
                     MessageBox.Show(this, "The configuration could not be read: " + m_configFile, Text);
-                else if (editor.ShowDialog(this) == DialogResult.OK)
-                    LogConfiguration.Manager.Write(editor.Config, m_configFile);
+                else if (editor.ShowDialog(this) == DialogResult.OK && !LogConfiguration.Manager.Write(editor.Config, m_configFile))
+                    MessageBox.Show(this, "The configuration could not be written: " + m_configFile, Text);
             }
         }
 
