@@ -215,9 +215,10 @@ namespace EncryptDecryptManaged.Tests
             using X509Certificate2 created = request.CreateSelfSigned( DateTimeOffset.Now.AddMinutes( -1 ), DateTimeOffset.Now.AddDays( 1 ) );
             using X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12( created.Export( X509ContentType.Pfx ), null );
 
+            using X509Certificate2 trusted = X509CertificateLoader.LoadCertificate( certificate.RawData );
             using X509Store root = new X509Store( StoreName.Root, StoreLocation.CurrentUser );
             root.Open( OpenFlags.ReadWrite );
-            root.Add( new X509Certificate2( certificate.RawData ) );
+            root.Add( trusted );
             try
             {
                 (SslServer server, SslClient client) = ConnectPair();
@@ -233,7 +234,7 @@ namespace EncryptDecryptManaged.Tests
             }
             finally
             {
-                root.Remove( new X509Certificate2( certificate.RawData ) );
+                root.Remove( trusted );
             }
         }
 
