@@ -25,7 +25,7 @@ namespace EncryptDecryptManaged
         protected SslStream m_ssl = null;
 
         private String m_lastError = "";
-        private Object m_lastErrorLock { get; } = new Object();
+        private readonly Object m_lastErrorLock = new Object();
         private UInt32 m_lastErrorCode = 0;
         private CancellationTokenSource m_cancellationToken = null;
 
@@ -396,11 +396,8 @@ namespace EncryptDecryptManaged
         {
             lock ( m_connectionLock )
             {
-                m_cancellationToken = null;
-
-                var cancel = new CancellationTokenSource();
-                cancel.Token.Register( cancellationAction );
-                m_cancellationToken = cancel;
+                m_cancellationToken = new CancellationTokenSource();
+                m_cancellationToken.Token.Register( cancellationAction );
 
                 return m_cancellationToken;
             }
