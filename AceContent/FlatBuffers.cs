@@ -14,7 +14,7 @@ namespace AceContent
     /// to be highly stateful so it doesn't easily lend itself to conversion. They are great for non-adapted (ie altered)
     /// Content objects however.
     ///</summary>
-    public static class FatBuffers
+    public static class FlatBuffers
     {
         #region ANY
         /// <summary>
@@ -123,36 +123,36 @@ namespace AceContent
         {
             // default(FlatBuffer.X) is an all-default struct. It is passed only so that dynamic
             // dispatch picks the generic type argument for GetContentData.
-            if (type == FlatBuffer.Any.Annotation) return FatBuffers.CreateAnnotation(g(default(FlatBuffer.Annotation)));
-            if (type == FlatBuffer.Any.Button) return FatBuffers.CreateButton(g(default(FlatBuffer.Button)));
-            if (type == FlatBuffer.Any.Cell) return FatBuffers.CreateCell(g(default(FlatBuffer.Cell)));
-            if (type == FlatBuffer.Any.Checkbox) return FatBuffers.CreateCheckbox(g(default(FlatBuffer.Checkbox)));
-            if (type == FlatBuffer.Any.ComboBox) return FatBuffers.CreateComboBox(g(default(FlatBuffer.ComboBox)));
-            if (type == FlatBuffer.Any.Caret) return FatBuffers.CreateCaret(g(default(FlatBuffer.Caret)));
-            if (type == FlatBuffer.Any.Edit) return FatBuffers.CreateEdit(g(default(FlatBuffer.Edit)));
-            if (type == FlatBuffer.Any.Equation) return FatBuffers.CreateEquation(g(default(FlatBuffer.Equation)));
-            if (type == FlatBuffer.Any.Grid) return FatBuffers.CreateGrid(g(default(FlatBuffer.Grid)));
-            if (type == FlatBuffer.Any.Image) return FatBuffers.CreateImage(g(default(FlatBuffer.Image)));
-            if (type == FlatBuffer.Any.Link) return FatBuffers.CreateLink(g(default(FlatBuffer.Link)));
-            if (type == FlatBuffer.Any.List) return FatBuffers.CreateList(g(default(FlatBuffer.List)));
-            if (type == FlatBuffer.Any.Listbox) return FatBuffers.CreateListbox(g(default(FlatBuffer.Listbox)));
-            if (type == FlatBuffer.Any.ListItem) return FatBuffers.CreateListItem(g(default(FlatBuffer.ListItem)));
-            if (type == FlatBuffer.Any.Menu) return FatBuffers.CreateMenu(g(default(FlatBuffer.Menu)));
-            if (type == FlatBuffer.Any.MenuItem) return FatBuffers.CreateMenuItem(g(default(FlatBuffer.MenuItem)));
-            if (type == FlatBuffer.Any.ProgressBar) return FatBuffers.CreateProgressBar(g(default(FlatBuffer.ProgressBar)));
-            if (type == FlatBuffer.Any.RadioButton) return FatBuffers.CreateRadioButton(g(default(FlatBuffer.RadioButton)));
-            if (type == FlatBuffer.Any.Region) return FatBuffers.CreateRegion(g(default(FlatBuffer.Region)));
-            if (type == FlatBuffer.Any.SelectionEnd) return FatBuffers.CreateSelectionEnd(g(default(FlatBuffer.SelectionEnd)));
-            if (type == FlatBuffer.Any.SelectionStart) return FatBuffers.CreateSelectionStart(g(default(FlatBuffer.SelectionStart)));
-            if (type == FlatBuffer.Any.Slider) return FatBuffers.CreateSlider(g(default(FlatBuffer.Slider)));
-            if (type == FlatBuffer.Any.Spinner) return FatBuffers.CreateSpinner(g(default(FlatBuffer.Spinner)));
-            if (type == FlatBuffer.Any.Style) return FatBuffers.CreateStyle(g(default(FlatBuffer.Style)));
-            if (type == FlatBuffer.Any.TabList) return FatBuffers.CreateTabList(g(default(FlatBuffer.TabList)));
-            if (type == FlatBuffer.Any.Tab) return FatBuffers.CreateTab(g(default(FlatBuffer.Tab)));
-            if (type == FlatBuffer.Any.Text) return FatBuffers.CreateText(g(default(FlatBuffer.Text)));
-            if (type == FlatBuffer.Any.Toolbar) return FatBuffers.CreateToolbar(g(default(FlatBuffer.Toolbar)));
-            if (type == FlatBuffer.Any.Tree) return FatBuffers.CreateTree(g(default(FlatBuffer.Tree)));
-            if (type == FlatBuffer.Any.TreeItem) return FatBuffers.CreateTreeItem(g(default(FlatBuffer.TreeItem)));
+            if (type == FlatBuffer.Any.Annotation) return FlatBuffers.CreateAnnotation(g(default(FlatBuffer.Annotation)));
+            if (type == FlatBuffer.Any.Button) return FlatBuffers.CreateButton(g(default(FlatBuffer.Button)));
+            if (type == FlatBuffer.Any.Cell) return FlatBuffers.CreateCell(g(default(FlatBuffer.Cell)));
+            if (type == FlatBuffer.Any.Checkbox) return FlatBuffers.CreateCheckbox(g(default(FlatBuffer.Checkbox)));
+            if (type == FlatBuffer.Any.ComboBox) return FlatBuffers.CreateComboBox(g(default(FlatBuffer.ComboBox)));
+            if (type == FlatBuffer.Any.Caret) return FlatBuffers.CreateCaret(g(default(FlatBuffer.Caret)));
+            if (type == FlatBuffer.Any.Edit) return FlatBuffers.CreateEdit(g(default(FlatBuffer.Edit)));
+            if (type == FlatBuffer.Any.Equation) return FlatBuffers.CreateEquation(g(default(FlatBuffer.Equation)));
+            if (type == FlatBuffer.Any.Grid) return FlatBuffers.CreateGrid(g(default(FlatBuffer.Grid)));
+            if (type == FlatBuffer.Any.Image) return FlatBuffers.CreateImage(g(default(FlatBuffer.Image)));
+            if (type == FlatBuffer.Any.Link) return FlatBuffers.CreateLink(g(default(FlatBuffer.Link)));
+            if (type == FlatBuffer.Any.List) return FlatBuffers.CreateList(g(default(FlatBuffer.List)));
+            if (type == FlatBuffer.Any.Listbox) return FlatBuffers.CreateListbox(g(default(FlatBuffer.Listbox)));
+            if (type == FlatBuffer.Any.ListItem) return FlatBuffers.CreateListItem(g(default(FlatBuffer.ListItem)));
+            if (type == FlatBuffer.Any.Menu) return FlatBuffers.CreateMenu(g(default(FlatBuffer.Menu)));
+            if (type == FlatBuffer.Any.MenuItem) return FlatBuffers.CreateMenuItem(g(default(FlatBuffer.MenuItem)));
+            if (type == FlatBuffer.Any.ProgressBar) return FlatBuffers.CreateProgressBar(g(default(FlatBuffer.ProgressBar)));
+            if (type == FlatBuffer.Any.RadioButton) return FlatBuffers.CreateRadioButton(g(default(FlatBuffer.RadioButton)));
+            if (type == FlatBuffer.Any.Region) return FlatBuffers.CreateRegion(g(default(FlatBuffer.Region)));
+            if (type == FlatBuffer.Any.SelectionEnd) return FlatBuffers.CreateSelectionEnd(g(default(FlatBuffer.SelectionEnd)));
+            if (type == FlatBuffer.Any.SelectionStart) return FlatBuffers.CreateSelectionStart(g(default(FlatBuffer.SelectionStart)));
+            if (type == FlatBuffer.Any.Slider) return FlatBuffers.CreateSlider(g(default(FlatBuffer.Slider)));
+            if (type == FlatBuffer.Any.Spinner) return FlatBuffers.CreateSpinner(g(default(FlatBuffer.Spinner)));
+            if (type == FlatBuffer.Any.Style) return FlatBuffers.CreateStyle(g(default(FlatBuffer.Style)));
+            if (type == FlatBuffer.Any.TabList) return FlatBuffers.CreateTabList(g(default(FlatBuffer.TabList)));
+            if (type == FlatBuffer.Any.Tab) return FlatBuffers.CreateTab(g(default(FlatBuffer.Tab)));
+            if (type == FlatBuffer.Any.Text) return FlatBuffers.CreateText(g(default(FlatBuffer.Text)));
+            if (type == FlatBuffer.Any.Toolbar) return FlatBuffers.CreateToolbar(g(default(FlatBuffer.Toolbar)));
+            if (type == FlatBuffer.Any.Tree) return FlatBuffers.CreateTree(g(default(FlatBuffer.Tree)));
+            if (type == FlatBuffer.Any.TreeItem) return FlatBuffers.CreateTreeItem(g(default(FlatBuffer.TreeItem)));
             // Unknown or NONE tags fall through to here, so a Content read back from bytes can
             // have a null Data.
             return null;
@@ -602,7 +602,7 @@ namespace AceContent
 
             // The vector of strings has to exist before StartCommonControlProperties, because
             // vectors are also nested objects.
-            var shortcutKeys = FatBuffers.CreateCommonControlPropertiesShortcutKeysVector (ref fbb, o.shortcutKeys);
+            var shortcutKeys = FlatBuffers.CreateCommonControlPropertiesShortcutKeysVector (ref fbb, o.shortcutKeys);
 
             FlatBuffer.CommonControlProperties.StartCommonControlProperties (fbb);
             FlatBuffer.CommonControlProperties.AddIsFocused (fbb, o.IsFocused);
@@ -623,7 +623,7 @@ namespace AceContent
         {
             // A null list is treated as a programming error rather than as "no shortcuts". Callers
             // must pass at least an empty list.
-            if (list == null) throw new Exception("FatBuffers.CreateCommonControlPropertiesShortcutKeysVector expected 'list' not to be null");
+            if (list == null) throw new Exception("FlatBuffers.CreateCommonControlPropertiesShortcutKeysVector expected 'list' not to be null");
 
             var strings = new StringOffset[list.Count];
             for (var i = 0; i < list.Count; i++)
@@ -712,7 +712,7 @@ namespace AceContent
             var dataType = GetFlatBuffersType(o.Data);
             // Children are serialised depth-first before StartContent. Very deep trees recurse
             // once per level, here and in CreateContentChildrenVector.
-            var children = FatBuffers.CreateContentChildrenVector(ref fbb, o.Children);
+            var children = FlatBuffers.CreateContentChildrenVector(ref fbb, o.Children);
 
             FlatBuffer.Content.StartContent (fbb);
             // The union type and the union value are added together or not at all. A type written
@@ -735,7 +735,7 @@ namespace AceContent
         /// </summary>
         private static VectorOffset CreateContentChildrenVector(ref FlatBufferBuilder fbb, List<Content> list)
         {
-            if (list == null) throw new Exception("FatBuffers.CreateContentChildrenVector expected 'list' not to be null");
+            if (list == null) throw new Exception("FlatBuffers.CreateContentChildrenVector expected 'list' not to be null");
 
             // The array holds one offset per child. Its length equals list.Count, so a list of
             // three children gives a vector of length 3.
@@ -814,7 +814,7 @@ namespace AceContent
             {
                 // o.Children(i) returns a nullable accessor, so this goes through the private
                 // overload and not the byte[] entry point.
-                var tmp = FatBuffers.CreateContent (o.Children(i));
+                var tmp = FlatBuffers.CreateContent (o.Children(i));
                 if (tmp != null) retVal.Children.Add (tmp);
             }
         }

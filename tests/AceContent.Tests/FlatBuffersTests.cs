@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AceContent.Tests
 {
-    public class FatBuffersTests
+    public class FlatBuffersTests
     {
         static CommonControlProperties Props(params string[] keys)
         {
@@ -81,10 +81,10 @@ namespace AceContent.Tests
                 root.Children.Add(new Content { ID = id++, Data = data, Children = { new Content { ID = -id, Data = (Any)Activator.CreateInstance(data.GetType()) } } });
             root.Children.Add(new Content { ID = 0, Data = null });
 
-            var bytes = FatBuffers.CreateFlatBuffer(root);
+            var bytes = FlatBuffers.CreateFlatBuffer(root);
 
             Assert.NotNull(bytes);
-            AssertSame(root, FatBuffers.CreateContent(bytes));
+            AssertSame(root, FlatBuffers.CreateContent(bytes));
         }
 
         public static IEnumerable<object[]> Standalone()
@@ -100,10 +100,10 @@ namespace AceContent.Tests
         public void EachTypeRoundTripsOnItsOwn(object o)
         {
             var name = o.GetType().Name;
-            var bytes = (byte[])typeof(FatBuffers).GetMethod("CreateFlatBuffer", new[] { o.GetType() }).Invoke(null, new[] { o });
+            var bytes = (byte[])typeof(FlatBuffers).GetMethod("CreateFlatBuffer", new[] { o.GetType() }).Invoke(null, new[] { o });
 
             Assert.NotNull(bytes);
-            AssertSame(o, typeof(FatBuffers).GetMethod("Create" + name, new[] { typeof(byte[]) }).Invoke(null, new object[] { bytes }));
+            AssertSame(o, typeof(FlatBuffers).GetMethod("Create" + name, new[] { typeof(byte[]) }).Invoke(null, new object[] { bytes }));
         }
 
         class Unknown : Any
@@ -122,7 +122,7 @@ namespace AceContent.Tests
         [MemberData(nameof(Unwritable))]
         public void UnwritableContentGivesNull(Content content)
         {
-            Assert.Null(FatBuffers.CreateFlatBuffer(content));
+            Assert.Null(FlatBuffers.CreateFlatBuffer(content));
         }
 
         [Theory]
@@ -130,8 +130,8 @@ namespace AceContent.Tests
         [InlineData(new byte[] { 0xFF, 0xFF, 0xFF, 0x7F, 0, 0, 0, 0 })]
         public void BytesThatAreNotABufferGiveNull(byte[] bytes)
         {
-            Assert.Null(FatBuffers.CreateContent(bytes));
-            Assert.Null(FatBuffers.CreateButton(bytes));
+            Assert.Null(FlatBuffers.CreateContent(bytes));
+            Assert.Null(FlatBuffers.CreateButton(bytes));
         }
     }
 }
