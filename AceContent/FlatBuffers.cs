@@ -276,9 +276,8 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            // The cast only selects the CommonControlProperties overload of CreateFlatBuffer. A
-            // null value never reaches it, because of the test on the left.
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            // A null value never reaches CreateFlatBuffer, because of the test on the left.
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Button.StartButton (fbb);
             if (o.Label != null) FlatBuffer.Button.AddLabel (fbb, label);
@@ -471,7 +470,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Checkbox.StartCheckbox (fbb);
             if (o.Label != null) FlatBuffer.Checkbox.AddLabel (fbb, label);
@@ -534,7 +533,7 @@ namespace AceContent
             // Value is a string here, so a null value is kept distinct from an empty one, just as
             // for the label.
             var value = o.Value == null ? new StringOffset() : fbb.CreateString(o.Value);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.ComboBox.StartComboBox (fbb);
             if (o.Label != null) FlatBuffer.ComboBox.AddLabel (fbb, label);
@@ -671,8 +670,7 @@ namespace AceContent
         {
             for (var i = 0; i < o.ShortcutKeysLength; i++)
             {
-                var tmp = o.ShortcutKeys(i);
-                retVal.shortcutKeys.Add (tmp);
+                retVal.shortcutKeys.Add (o.ShortcutKeys(i));
             }
         }
 
@@ -844,7 +842,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Edit.StartEdit (fbb);
             if (o.Label != null) FlatBuffer.Edit.AddLabel (fbb, label);
@@ -1073,7 +1071,7 @@ namespace AceContent
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
             var uRL = o.URL == null ? new StringOffset() : fbb.CreateString(o.URL);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Link.StartLink (fbb);
             if (o.Label != null) FlatBuffer.Link.AddLabel (fbb, label);
@@ -1189,7 +1187,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Listbox.StartListbox (fbb);
             if (o.Label != null) FlatBuffer.Listbox.AddLabel (fbb, label);
@@ -1247,7 +1245,7 @@ namespace AceContent
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
             // SetProperties is a nested table. It is built before StartListItem and added only
             // when Set is non-null, so a missing set reads back as null.
-            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, ((SetProperties)o.Set));
+            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.ListItem.StartListItem (fbb);
             if (o.Label != null) FlatBuffer.ListItem.AddLabel (fbb, label);
@@ -1353,7 +1351,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.MenuItem.StartMenuItem (fbb);
             if (o.Label != null) FlatBuffer.MenuItem.AddLabel (fbb, label);
@@ -1459,10 +1457,10 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
             // The label, the control properties and the set are all nested objects, so all three
             // are created before StartRadioButton.
-            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, ((SetProperties)o.Set));
+            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.RadioButton.StartRadioButton (fbb);
             if (o.Label != null) FlatBuffer.RadioButton.AddLabel (fbb, label);
@@ -1795,7 +1793,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Slider.StartSlider (fbb);
             if (o.Label != null) FlatBuffer.Slider.AddLabel (fbb, label);
@@ -1863,7 +1861,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Spinner.StartSpinner (fbb);
             if (o.Label != null) FlatBuffer.Spinner.AddLabel (fbb, label);
@@ -1971,8 +1969,8 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
-            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, ((SetProperties)o.Set));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
+            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.Tab.StartTab (fbb);
             if (o.Label != null) FlatBuffer.Tab.AddLabel (fbb, label);
@@ -2084,7 +2082,7 @@ namespace AceContent
             var str = o.Str == null ? new StringOffset() : fbb.CreateString(o.Str);
             // TextProperties is a nested table, so it must exist before StartText. A null
             // Properties leaves the field absent and reads back as null.
-            var properties = o.Properties == null ? new Offset<FlatBuffer.TextProperties>() : CreateFlatBuffer(ref fbb, ((TextProperties)o.Properties));
+            var properties = o.Properties == null ? new Offset<FlatBuffer.TextProperties>() : CreateFlatBuffer(ref fbb, o.Properties);
 
             FlatBuffer.Text.StartText (fbb);
             if (o.Str != null) FlatBuffer.Text.AddStr (fbb, str);
@@ -2263,7 +2261,7 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Tree.StartTree (fbb);
             if (o.Label != null) FlatBuffer.Tree.AddLabel (fbb, label);
@@ -2321,10 +2319,10 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, ((CommonControlProperties)o.ControlProperties));
+            var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
             // The label, the control properties and the set are all created before StartTreeItem,
             // for the same nesting rule as the other controls.
-            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, ((SetProperties)o.Set));
+            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.TreeItem.StartTreeItem (fbb);
             if (o.Label != null) FlatBuffer.TreeItem.AddLabel (fbb, label);
