@@ -737,11 +737,11 @@ namespace AceContent
 
             // The array holds one offset per child. Its length equals list.Count, so a list of
             // three children gives a vector of length 3.
-            var scroll = new Offset<FlatBuffer.Content>[list.Count];
+            var children = new Offset<FlatBuffer.Content>[list.Count];
             for (var i = 0; i < list.Count; i++)
-                scroll [i] = CreateFlatBuffer (ref fbb, list [i]);
+                children [i] = CreateFlatBuffer (ref fbb, list [i]);
 
-            return FlatBuffer.Content.CreateChildrenVector (fbb, scroll);
+            return FlatBuffer.Content.CreateChildrenVector (fbb, children);
         }
 
         public static Content CreateContent (byte[] bytes)
@@ -812,8 +812,8 @@ namespace AceContent
             {
                 // o.Children(i) returns a nullable accessor, so this goes through the private
                 // overload and not the byte[] entry point.
-                var tmp = FlatBuffers.CreateContent (o.Children(i));
-                if (tmp != null) retVal.Children.Add (tmp);
+                var child = FlatBuffers.CreateContent (o.Children(i));
+                if (child != null) retVal.Children.Add (child);
             }
         }
 
@@ -1070,12 +1070,12 @@ namespace AceContent
             if (o == null) throw new Exception("CreateFlatBuffer expected 'o' not to be null");
 
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
-            var uRL = o.URL == null ? new StringOffset() : fbb.CreateString(o.URL);
+            var url = o.URL == null ? new StringOffset() : fbb.CreateString(o.URL);
             var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
 
             FlatBuffer.Link.StartLink (fbb);
             if (o.Label != null) FlatBuffer.Link.AddLabel (fbb, label);
-            if (o.URL != null) FlatBuffer.Link.AddURL (fbb, uRL);
+            if (o.URL != null) FlatBuffer.Link.AddURL (fbb, url);
             if (o.ControlProperties != null) FlatBuffer.Link.AddControlProperties(fbb, properties);
             FlatBuffer.Link.AddIsLabelFromAria (fbb, o.IsLabelFromAria);
             FlatBuffer.Link.AddIsVisited (fbb, o.IsVisited);
@@ -1245,11 +1245,11 @@ namespace AceContent
             var label = o.Label == null ? new StringOffset() : fbb.CreateString(o.Label);
             // SetProperties is a nested table. It is built before StartListItem and added only
             // when Set is non-null, so a missing set reads back as null.
-            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
+            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.ListItem.StartListItem (fbb);
             if (o.Label != null) FlatBuffer.ListItem.AddLabel (fbb, label);
-            if (o.Set != null) FlatBuffer.ListItem.AddSet(fbb, includes);
+            if (o.Set != null) FlatBuffer.ListItem.AddSet(fbb, set);
             return FlatBuffer.ListItem.EndListItem (fbb);
         }
 
@@ -2322,12 +2322,12 @@ namespace AceContent
             var properties = o.ControlProperties == null ? new Offset<FlatBuffer.CommonControlProperties>() : CreateFlatBuffer(ref fbb, o.ControlProperties);
             // The label, the control properties and the set are all created before StartTreeItem,
             // for the same nesting rule as the other controls.
-            var includes = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
+            var set = o.Set == null ? new Offset<FlatBuffer.SetProperties>() : CreateFlatBuffer(ref fbb, o.Set);
 
             FlatBuffer.TreeItem.StartTreeItem (fbb);
             if (o.Label != null) FlatBuffer.TreeItem.AddLabel (fbb, label);
             if (o.ControlProperties != null) FlatBuffer.TreeItem.AddControlProperties(fbb, properties);
-            if (o.Set != null) FlatBuffer.TreeItem.AddSet(fbb, includes);
+            if (o.Set != null) FlatBuffer.TreeItem.AddSet(fbb, set);
             // Scalars are added after the nested offsets. Their order among the Add calls does not
             // affect the encoding, because fields are located through the table's vtable.
             FlatBuffer.TreeItem.AddExpandCollapse (fbb, o.ExpandCollapse);
