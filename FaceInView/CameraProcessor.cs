@@ -289,7 +289,7 @@ internal class CameraProcessor
     /// <summary>
     /// This runs on a pool thread after the camera task faults.
     /// </summary>
-    private void CameraThreadExceptionHandler(Task task, object? arg2)
+    private void CameraThreadExceptionHandler(Task task, object? state)
     {
         var exception = task.Exception;
 

@@ -94,13 +94,13 @@ public partial class MainWindow
         _telemetry = new TelemetryInterop();
     }
 
-    private void MainWindow_UnhandledException(object sender, UnhandledExceptionEventArgs exception)
+    private void MainWindow_UnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
         // Telemetry is sent before the message box blocks this handler.
-        _telemetry?.Submit(TelemetryDataPointName.FIV_APPLICATION_EXCEPTION, "Exception", exception.ExceptionObject?.ToString() ?? "unknown exception");
+        _telemetry?.Submit(TelemetryDataPointName.FIV_APPLICATION_EXCEPTION, "Exception", e.ExceptionObject?.ToString() ?? "unknown exception");
 
-        Console.WriteLine(exception.ExceptionObject);
-        FSLogging.Logging.FSLogError(Logger.Base, $"Exception: {exception.ExceptionObject}");
+        Console.WriteLine(e.ExceptionObject);
+        FSLogging.Logging.FSLogError(Logger.Base, $"Exception: {e.ExceptionObject}");
         MessageBox.Show(LocalizerDotNetAPI.Localizer.Localize("FaceInView.ErrorMessage", "Unhandled exception. Face in View will now close."));
 
         // The exception may come from a worker thread, such as the camera's.

@@ -83,13 +83,13 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
         // For example, if image is 2560 by 1440, the width is
         // 4.0 times g_maxWidth, while the height is 3.0 times g_maxHeight.
         // So we pick 3.0; the excess width is cropped afterwards.
-        double greaterRatio = Math.Min(xRatio, yRatio);
+        double lowerRatio = Math.Min(xRatio, yRatio);
 
         // Now we can just reduce original values by reduction to get new values.
-        newWidth = (int)(originalWidth / greaterRatio);
+        newWidth = (int)(originalWidth / lowerRatio);
         // For example, 1280 by 720 has ratios of 2.0 and 1.5. Dividing by 1.5 gives 853 by 480,
         // truncated to whole pixels.
-        newHeight = (int)(originalHeight / greaterRatio);
+        newHeight = (int)(originalHeight / lowerRatio);
 
         return true;
     }
@@ -120,7 +120,7 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
     }
 
     /// <summary>
-    /// Crop an image to g_MaxWidth X g_MaxHeight from a larger image while keeping the main frame contents.
+    /// Crop an image to g_maxWidth x g_maxHeight from a larger image while keeping the main frame contents.
     /// </summary>
     /// <param name="inputMat">The image to crop.</param>
     private Mat CropImage(Mat inputMat)
@@ -157,11 +157,11 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
 
     static Mat RemoveAlpha(Bitmap bitmap)
     {
-        using var img1 = bitmap.ToMat();
-        var img2 = new Mat();
-        Cv2.CvtColor(img1, img2, ColorConversionCodes.BGRA2BGR);
+        using var bgra = bitmap.ToMat();
+        var bgr = new Mat();
+        Cv2.CvtColor(bgra, bgr, ColorConversionCodes.BGRA2BGR);
 
-        return img2;
+        return bgr;
     }
 
     public void Close()
