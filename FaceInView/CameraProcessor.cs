@@ -88,11 +88,7 @@ internal class CameraProcessor
                 // are excluded.
                 var stopwatch = new System.Diagnostics.Stopwatch();
                 stopwatch.Start();
-                var frameAnalysisValues = GetFrameAnalysis(videoFrame);
-                var frameAnalysisValid = frameAnalysisValues.Item1;
-                var faces = frameAnalysisValues.Item2;
-                var facePoint = frameAnalysisValues.Item3;
-                var brightness = frameAnalysisValues.Item4;
+                var (frameAnalysisValid, faces, facePoint, brightness) = GetFrameAnalysis(videoFrame);
                 stopwatch.Stop();
 
                 // Analysis is invalid for an empty frame or when it threw. Both cases reset the UI

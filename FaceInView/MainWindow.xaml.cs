@@ -34,8 +34,7 @@ public partial class MainWindow
             AppDomain.CurrentDomain.UnhandledException += MainWindow_UnhandledException;
 
             PoLocalizer localizer = new();
-            var language = CommandLineProcessor.Language;
-            localizer.InitializeAssembly(language);
+            localizer.InitializeAssembly(CommandLineProcessor.Language);
 
             SingleInstance.CheckIfAnotherInstanceIsRunning();
 
@@ -64,7 +63,7 @@ public partial class MainWindow
         catch (JawsApiException e)
         {
             Console.WriteLine(e);
-            FSLogging.Logging.FSLogError(Logger.Base, $"Exception: {e.ToString()}");
+            FSLogging.Logging.FSLogError(Logger.Base, $"Exception: {e}");
             MessageBox.Show(LocalizerDotNetAPI.Localizer.Localize("FaceInView.ErrorMessage", "Unable to initialize JAWS API. Face in View will now close."));
             Close();
         }

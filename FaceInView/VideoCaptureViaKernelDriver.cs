@@ -151,8 +151,7 @@ class VideoCaptureViaKernelDriver : IVideoCapture, IDisposable
                               out int newWidth, out int newHeight))
             return bitmap;
 
-        var resizedBitmap = new Bitmap(bitmap, new System.Drawing.Size(newWidth, newHeight));
-        return resizedBitmap;
+        return new Bitmap(bitmap, new System.Drawing.Size(newWidth, newHeight));
     }
 
     static Mat RemoveAlpha(Bitmap bitmap)
