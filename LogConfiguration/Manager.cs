@@ -8,7 +8,7 @@ namespace LogConfiguration
 {
     /// <summary>
     /// Reads and writes the logging settings file; every failure in either direction is swallowed,
-    /// so callers see only a null result from Read or an unchanged file after Write.
+    /// so callers see only a null result from Read or a false one from Write.
     /// </summary>
     public class Manager
     {
@@ -174,13 +174,13 @@ namespace LogConfiguration
         /// </summary>
         public static bool Write(ItemConfiguration config, string configFile)
         {
-            string targetFile = null;
+            string tempFile = null;
             try
             {
                 // The XML is built in a temporary file first, so the target is replaced only after
                 // the whole document has been written.
-                targetFile = Microsoft.VisualBasic.FileIO.FileSystem.GetTempFileName();
-                using (var writer = new StreamWriter(targetFile))
+                tempFile = Microsoft.VisualBasic.FileIO.FileSystem.GetTempFileName();
+                using (var writer = new StreamWriter(tempFile))
                 {
                     var settings = new XmlWriterSettings() { Indent = true };
                     using (var xmlWriter = XmlWriter.Create(writer, settings))
@@ -267,7 +267,7 @@ namespace LogConfiguration
                 // The new file is moved beside the target first, so a failure there (access, disk)
                 // leaves the old file in place, and no temporary file is left behind.
                 var newFile = configFile + ".new";
-                Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(targetFile, newFile, true);
+                Microsoft.VisualBasic.FileIO.FileSystem.MoveFile(tempFile, newFile, true);
                 // The old file goes to the Recycle Bin instead of being deleted outright, leaving
                 // a copy to recover.
                 if (File.Exists(configFile))
@@ -289,8 +289,8 @@ namespace LogConfiguration
             catch (Exception)
             {
                 // A temporary file that was not moved is not left behind either.
-                if (File.Exists(targetFile))
-                    File.Delete(targetFile);
+                if (File.Exists(tempFile))
+                    File.Delete(tempFile);
             }
             return false;
         }
