@@ -84,7 +84,6 @@ namespace LogManUI2
 
         private void LoadProducts()
         {
-            var config = Config;
         }
 
         #region GridView
@@ -184,7 +183,7 @@ namespace LogManUI2
             // product on with component unset gives Yes, product off with component on gives Yes,
             // and product on with component off gives No.
             bool logComponent = (productSelected && (!component.Selected.HasValue || component.Selected.Value == true) || component.Selected.HasValue && component.Selected.Value == true);
-            bool vertical = true;
+            bool firstComponent = true;
 
             if (component.SubComponents.Count > 0)
             {
@@ -209,7 +208,7 @@ namespace LogManUI2
                     AddLevelCell(row, component.Level);
 
                     gridComponents.Rows.Add(row);
-                    vertical = false;
+                    firstComponent = false;
                     // Cleared after the first row so later rows of the same product draw its name
                     // faintly.
                     firstProduct = false;
@@ -224,16 +223,16 @@ namespace LogManUI2
                     bool log = logComponent && (!subcomponent.Selected.HasValue || subcomponent.Selected.Value == true) || subcomponent.Selected.HasValue && subcomponent.Selected.Value == true;
                     row.Cells.Add(new DataGridViewTextBoxCell { Value = log ? "Yes" : "No" });
                     AddNameCell(row, product.Name, firstProduct);
-                    AddNameCell(row, component.Name, vertical);
+                    AddNameCell(row, component.Name, firstComponent);
                     row.Cells.Add(new DataGridViewTextBoxCell { Value = subcomponent.Name });
 
-                    if (vertical)
+                    if (firstComponent)
                         AddLevelCell(row, component.Level);
                     else
                         row.Cells.Add(new DataGridViewTextBoxCell());
 
                     gridComponents.Rows.Add(row);
-                    vertical = false;
+                    firstComponent = false;
                     firstProduct = false;
                 }
             }
@@ -375,8 +374,6 @@ namespace LogManUI2
                 bool productSelected = product.Selected.HasValue && product.Selected == true;
                 bool firstProduct = true;
 
-                // An area node shows its whole component group, the same as selecting the
-                // component.
                 gridComponents.Rows.Clear();
                 LoadComponentsGridView(productSelected, ref firstProduct, product, component);
             }
@@ -389,6 +386,8 @@ namespace LogManUI2
                 bool productSelected = product.Selected.HasValue && product.Selected == true;
                 bool firstProduct = true;
 
+                // An area node shows its whole component group, the same as selecting the
+                // component.
                 gridComponents.Rows.Clear();
                 LoadComponentsGridView(productSelected, ref firstProduct, product, component);
             }
