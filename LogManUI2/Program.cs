@@ -18,14 +18,14 @@ namespace LogManUI2
             // Create a global mutex to make sure there is only
             // one instance of the log tool running.
             bool mutexIsMine = false;
-            Mutex m = new Mutex(false, "LogManUI");
+            Mutex mutex = new Mutex(false, "LogManUI");
             while (true)
             {
                 try
                 {
                     // Waits up to 5 seconds so a copy that is just closing can let go. False after
                     // the wait means another copy still holds it.
-                    mutexIsMine = m.WaitOne(TimeSpan.FromSeconds(5));
+                    mutexIsMine = mutex.WaitOne(TimeSpan.FromSeconds(5));
                 }
                 catch (AbandonedMutexException)
                 {
@@ -51,11 +51,11 @@ namespace LogManUI2
                 }
 
                 // Dispose of the mutex.
-                GC.KeepAlive(m);
+                GC.KeepAlive(mutex);
                 // ReleaseMutex has to run on the thread that acquired it, which is this thread.
-                m.ReleaseMutex();
-                m.Dispose();
-                m = null;
+                mutex.ReleaseMutex();
+                mutex.Dispose();
+                mutex = null;
             }
             else
             {

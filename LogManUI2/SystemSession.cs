@@ -120,17 +120,17 @@ namespace LogManUI2
             }
 
             // Pick a part number.
-            int parti = 1;
+            int partNumber = 1;
             while (true)
             {
                 String partString;
                 if (String.IsNullOrEmpty(m_prefixName))
                 {
-                    partString = String.Format("LogComponent{0,4:D4}.part", parti);
+                    partString = String.Format("LogComponent{0,4:D4}.part", partNumber);
                 }
                 else
                 {
-                    partString = String.Format("{0}{1,4:D4}.part", m_prefixName, parti);
+                    partString = String.Format("{0}{1,4:D4}.part", m_prefixName, partNumber);
                 }
                 String[] existingFiles = System.IO.Directory.GetFiles(TargetDirectory, partString + "*" + ".etl");
                 if (existingFiles.Length == 0)
@@ -138,7 +138,7 @@ namespace LogManUI2
                     m_outputName = Path.Combine(TargetDirectory, partString + ".etl");
                     break;
                 }
-                parti++;
+                partNumber++;
             }
 
             // Start the session.
@@ -201,13 +201,13 @@ namespace LogManUI2
                         {
                             // A defaultLevel of 0 falls back to 4. A component Level above zero
                             // overrides it, using the ETW values 1 (Critical) to 5 (Verbose).
-                            TraceEventLevel level = (TraceEventLevel)(defaultLevel > 0 ? (int)defaultLevel : 4);
+                            TraceEventLevel level = (TraceEventLevel)(defaultLevel > 0 ? defaultLevel : 4);
                             if (comp.Level != null && comp.Level > 0)
                             {
                                 level = (TraceEventLevel)comp.Level.Value;
                             }
                             // The upper 32 keyword bits are always zero.
-                            m_traceEventSession.EnableProvider(comp.UniqueId, level, (ulong)bitfieldSet);
+                            m_traceEventSession.EnableProvider(comp.UniqueId, level, bitfieldSet);
                         }
                     }
                 }
