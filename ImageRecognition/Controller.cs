@@ -155,8 +155,8 @@ namespace ImageRecognition
             ms.Seek(0, SeekOrigin.Begin);
             using (var reader = new BinaryReader(ms))
             {
-               byte[] b1 = reader.ReadBytes((int)ms.Length);
-               using (var imageData = new ByteArrayContent(b1))
+               byte[] imageBytes = reader.ReadBytes((int)ms.Length);
+               using (var imageData = new ByteArrayContent(imageBytes))
                {
                   string? returnValue = null;
                   using (var form = new MultipartFormDataContent())
@@ -188,13 +188,13 @@ namespace ImageRecognition
                            int validation = RandomNumberGenerator.GetInt32(int.MaxValue);
                            byte[] inBytes = Encoding.ASCII.GetBytes(AnalyzeImageSecurityKey + validation.ToString());
                            byte[] outBytes = MD5.Create().ComputeHash(inBytes);
-                           StringBuilder sb1 = new StringBuilder();
+                           StringBuilder transaction = new StringBuilder();
                            for (int i = 0; i < outBytes.Length; i++)
                            {
                               // "X2" gives two uppercase hex digits per byte, so the 16-byte MD5
                               // always becomes 32 characters; changing the case would change the
                               // header the server compares.
-                              sb1.Append(outBytes[i].ToString("X2"));
+                              transaction.Append(outBytes[i].ToString("X2"));
                            }
 
                            if (m_debugMode)
@@ -203,7 +203,7 @@ namespace ImageRecognition
                            }
                            client.DefaultRequestHeaders.Add("X-Version", "1");
                            client.DefaultRequestHeaders.Add("X-Validation", validation.ToString());
-                           client.DefaultRequestHeaders.Add("X-Transaction", sb1.ToString());
+                           client.DefaultRequestHeaders.Add("X-Transaction", transaction.ToString());
                            var response = await client.PostAsync(serverUrl, form);
                            if (response.IsSuccessStatusCode)
                            {
@@ -298,11 +298,11 @@ namespace ImageRecognition
          ms?.Dispose();
       }
 
-      private async void AnalyzeStreamMulti(MemoryStream ms, bool isJpeg, string scriptName)
+      private async void AnalyzeStreamMulti(MemoryStream ms, bool isJPEG, string scriptName)
       {
          if (TryStartRequest())
          {
-            await ProcessMemoryStream(ms, isJpeg, true, scriptName);
+            await ProcessMemoryStream(ms, isJPEG, true, scriptName);
          }
          ms?.Dispose();
       }
@@ -340,7 +340,7 @@ namespace ImageRecognition
                AnalyzeStreamDelegate del = this.GetDelegate(serviceType);
                // The stream is handed to a pool thread; the using block disposes only the source
                // image, so the stream stays valid for the delegate, which disposes it.
-               var runTask = System.Threading.Tasks.Task.Run(() =>
+               System.Threading.Tasks.Task.Run(() =>
                {
                   del(ms, true, $"PictureSmartWithSelectedFileCommon(\"{filename}\",1)");
                });
