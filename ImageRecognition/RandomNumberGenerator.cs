@@ -1,6 +1,7 @@
 namespace ImageRecognition
 {
-   // net48 lacks RandomNumberGenerator.GetInt32: this one member stands in for it (found before the using's type).
+   // net48's System.Security.Cryptography.RandomNumberGenerator has no GetInt32; this class in the component's own
+   // namespace supplies that one member, and name lookup finds it before the imported type.
    internal static class RandomNumberGenerator
    {
       public static int GetInt32(int toExclusive)
