@@ -1,5 +1,8 @@
 namespace NotificationViewer.Services
 {
+    /// <summary>
+    /// Spoken output for a notification that matches a rule.
+    /// </summary>
     public enum SpeechActionType
     {
         /// <summary>
