@@ -73,11 +73,11 @@ namespace NotificationViewer.Views.Behaviors
             {
                 // A context menu lives in its own popup tree, so its window is found through the
                 // element the menu was opened on.
-                if ((sender as MenuItem) is MenuItem contextMenuItem)
+                if (sender is MenuItem contextMenuItem)
                 {
-                    if ((contextMenuItem.Parent as ContextMenu)?.PlacementTarget is UIElement controlMenu)
+                    if ((contextMenuItem.Parent as ContextMenu)?.PlacementTarget is UIElement placementTarget)
                     {
-                        window = VisualTreeInspector.FindAncestor<Window>(controlMenu);
+                        window = VisualTreeInspector.FindAncestor<Window>(placementTarget);
                     }
                 }
             }
@@ -88,7 +88,7 @@ namespace NotificationViewer.Views.Behaviors
 
             // Interaction type reflects whichever device last produced input, not necessarily the
             // one that raised this click.
-            string inteactionType = InputManager.Current?.MostRecentInputDevice switch
+            string interactionType = InputManager.Current?.MostRecentInputDevice switch
             {
                 KeyboardDevice => "keyboard",
                 MouseDevice => "mouse",
@@ -101,7 +101,7 @@ namespace NotificationViewer.Views.Behaviors
                 {
                     ("Target", trackingName),
                     ("ControlType", navigationSource),
-                    ("InteractionType", inteactionType),
+                    ("InteractionType", interactionType),
                     ("Window", windowName),
                 });
         }

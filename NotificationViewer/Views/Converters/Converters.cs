@@ -84,15 +84,15 @@ namespace NotificationViewer.Views.Converters
                 // The format string takes the time as its first argument and a day label as its
                 // second.
                 string formatString = Localization.LocalizedStrings.FriendlyTimeFormat;
-                string todayString = dateTime.ToString("t");
+                string timeString = dateTime.ToString("t");
 
                 DateTime yesterday = DateTime.Today.AddDays(-1);
                 // Today shows only the time; yesterday appends the localized suffix; older dates
                 // append the month and day, e.g. "3:15 PM" with the "M" pattern's day. Future
                 // dates count as today.
-                return dateTime.Date > yesterday ? todayString : (
-                    dateTime.Date == yesterday ? string.Format(formatString, todayString, Localization.LocalizedStrings.YesterdayTimeSuffix) :
-                        string.Format(formatString, todayString, dateTime.ToString("M"))
+                return dateTime.Date > yesterday ? timeString : (
+                    dateTime.Date == yesterday ? string.Format(formatString, timeString, Localization.LocalizedStrings.YesterdayTimeSuffix) :
+                        string.Format(formatString, timeString, dateTime.ToString("M"))
                 );
             }
 
