@@ -173,7 +173,7 @@ namespace NotificationViewer.ViewModels
             {
                 Id = m_id,
                 Type = RuleType.Contains,
-                AppName = IsAppSpecific ? AppName : "Global",
+                AppName = IsAppSpecific ? AppName : RuleData.GlobalAppName,
                 MatchText = MatchText.TrimEnd(),
                 ExcludeFromHistory = ShouldExcludeFromHistory,
                 SpeechAction = new SpeechActionData()
@@ -209,9 +209,9 @@ namespace NotificationViewer.ViewModels
         private void Initialize()
         {
             Logging.FSLog(Logger.General, "Requesting seed data...");
-            // The reply is cast straight to RuleData, so a missing seed handler or null seed fails
+            // The reply is taken straight as RuleData, so a missing seed handler or null seed fails
             // here.
-            RuleData seed = (RuleData)Messenger.Send<CreateRuleSeedRequestMessage>();
+            RuleData seed = Messenger.Send<CreateRuleSeedRequestMessage>();
             Logging.FSLog(Logger.General, $"Seed = {seed}");
 
             m_id = seed.Id;
@@ -221,7 +221,7 @@ namespace NotificationViewer.ViewModels
 
             // App-specific options are enabled only for a seed tied to one app; a global or empty
             // app name leaves the rule global.
-            if (!String.IsNullOrEmpty(seed.AppName) && seed.AppName != "Global")
+            if (!String.IsNullOrEmpty(seed.AppName) && seed.AppName != RuleData.GlobalAppName)
             {
                 AppName = seed.AppName;
                 IsAppSpecificAllowed = true;

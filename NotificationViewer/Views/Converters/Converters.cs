@@ -59,10 +59,10 @@ namespace NotificationViewer.Views.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Only the literal "Global" is replaced by the localized global-rule name; other
+            // Only RuleData.GlobalAppName is replaced by the localized global-rule name; other
             // strings pass through unchanged and non-strings become empty.
             return value is string appNameString
-                ? (appNameString == "Global" ? Localization.LocalizedStrings.GlobalRuleAppName : appNameString)
+                ? (appNameString == Services.RuleData.GlobalAppName ? Localization.LocalizedStrings.GlobalRuleAppName : appNameString)
                 : string.Empty;
         }
 
