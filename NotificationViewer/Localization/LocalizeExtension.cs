@@ -136,11 +136,11 @@ internal class LocalizeExtension : MarkupExtension
         // We have a generic type of targetObject because of the type we're dealing with here
         // but we can determine this value using a different query
         // Check to see if the parent object supports a Name property so we can build a context from it
-        var propertyName = (targetObject as FrameworkElement)?.Name;
+        var elementName = (targetObject as FrameworkElement)?.Name;
         var translatedMessage = message;
         // If we have a valid context, localize the resulting
-        if (!string.IsNullOrEmpty(propertyName))
-            translatedMessage = Localizer.Localize(":" + propertyName, message);
+        if (!string.IsNullOrEmpty(elementName))
+            translatedMessage = Localizer.Localize(":" + elementName, message);
 
         // either GetObject returned null (unlikely) or property doesn't exist
         // so use non-contextual lookup which we should have had to begin with
