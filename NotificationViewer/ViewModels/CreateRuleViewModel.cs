@@ -235,7 +235,7 @@ namespace NotificationViewer.ViewModels
                 .Select(actionType => new ObservableSpeechAction { ActionType = actionType, ActionParameter = string.Empty });
             SpeechActions = new ObservableCollection<ObservableSpeechAction>(speechActions);
 
-            // A missing speech action falls back to the enum's default value with a null
+            // A missing speech action falls back to the enum's default value with an empty
             // parameter.
             var selectedSpeechAction = seed.SpeechAction ?? new SpeechActionData();
             SelectedSpeechAction = SpeechActions.Single(a => a.ActionType == selectedSpeechAction.ActionType);

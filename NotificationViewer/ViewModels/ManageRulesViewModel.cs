@@ -126,7 +126,7 @@ namespace NotificationViewer.ViewModels
             {
                 int index = Rules.IndexOf(SelectedRule);
                 // For example, deleting index 3 selects index 2, and deleting index 0 selects 0.
-                // Deleting index 1 also selects 0, not the item before it.
+                // Deleting index 1 also selects 0, the item before it.
                 int newIndex = index > 1 ? index - 1 : 0;
 
                 FSLogging.Logging.FSLog(Logger.General, "User confirmed, deleting rule " + SelectedRule.Id);

@@ -44,7 +44,7 @@ namespace NotificationViewer.Views.Converters
     public sealed class BooleanToVisibilityConverter : BooleanConverter<Visibility>
     {
         /// <summary>
-        /// Unlike the framework converter's Hidden option, false maps to Collapsed, so the element
+        /// False maps to Collapsed rather than Hidden, so the element
         /// takes no layout space.
         /// </summary>
         public BooleanToVisibilityConverter() : base(Visibility.Visible, Visibility.Collapsed)
