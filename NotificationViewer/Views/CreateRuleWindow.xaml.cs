@@ -7,11 +7,10 @@ using NotificationViewer.ViewModels.Messages;
 using System;
 using System.IO;
 using System.Windows;
-using System.Windows.Markup;
 
 namespace NotificationViewer.Views
 {
-    public partial class CreateRuleWindow : Window, IComponentConnector
+    public partial class CreateRuleWindow : Window
     {
         /// <summary>
         /// Used only when opening the sound file dialog, to build its starting folder.

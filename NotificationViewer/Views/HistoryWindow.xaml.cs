@@ -8,11 +8,10 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace NotificationViewer.Views
 {
-    public partial class HistoryWindow : Window, IComponentConnector
+    public partial class HistoryWindow : Window
     {
         private readonly IWindowManager m_windowManager;
         /// <summary>

@@ -9,11 +9,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 
 namespace NotificationViewer.Views
 {
-    public partial class ManageRulesWindow : Window, IComponentConnector
+    public partial class ManageRulesWindow : Window
     {
         private readonly IWindowManager m_windowManager;
 
